@@ -1,0 +1,52 @@
+using System.Collections.Generic;
+using Valbeto.ReportingETL.Data;
+
+namespace Valbeto.ReportingETL.Tasks
+{
+    /// <summary>
+    /// Populates DimApplication
+    /// </summary>
+    public class DimApplicationsTask : DimTask
+    {
+        public DimApplicationsTask() : base(new SqlDataProvider()) { }
+
+        public DimApplicationsTask(SqlDataProvider dataProvider) : base(dataProvider)
+        {
+        }
+
+        public override IReadOnlyCollection<string> DependsOn => new[] {"StageDifferencesApplicationsTask"};
+
+        protected override string DestinationTable => "DimApplication";
+
+        private const string UpdateQuerySql = @"
+            IF EXISTS(SELECT 1 FROM dbo.StagingDifferences_Applications)
+            BEGIN
+                UPDATE dbo.DimApplication
+                SET [Name]                      =    differences.[Name],
+                    ApplicationTypeKey          =    differences.ApplicationTypeKey,
+                    CreatedDateUtc              =    differences.CreatedDateUtc,
+                    [Status]                    =    differences.[Status]
+                FROM dbo.StagingDifferences_Applications differences
+                WHERE differences.ApplicationKey = DimApplication.ApplicationKey
+            END";
+        protected override Query UpdateQuery => new Query($"{Name}-UpdateQuery", UpdateQuerySql);
+
+        private const string PopulateQuerySql = @"
+            SELECT  staging.ApplicationId,
+                    staging.[Name],
+                    ISNULL(dat.ApplicationTypeKey, 0) AS ApplicationTypeKey,
+                    staging.CreatedDateUtc,
+                    staging.[Status]
+            FROM     dbo.StagingApplications staging
+            LEFT OUTER JOIN dbo.DimApplicationType dat ON staging.ApplicationTypeId = dat.ApplicationTypeId
+            WHERE   HasError = 0
+                AND NOT EXISTS
+                        (SELECT  1
+                         FROM dbo.DimApplication
+                         WHERE staging.ApplicationId = ApplicationId)
+            ORDER BY Id ASC";
+        protected override Query PopulateQuery => new Query($"{Name}-PopulateQuery", PopulateQuerySql);
+
+        protected override string Procedure => "DimApplication_InsertFromStagingApplications";
+    }
+}

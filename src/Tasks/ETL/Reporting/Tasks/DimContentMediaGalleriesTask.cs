@@ -1,0 +1,60 @@
+using System.Collections.Generic;
+using Valbeto.ReportingETL.Data;
+
+namespace Valbeto.ReportingETL.Tasks
+{
+    public class DimContentMediaGalleriesTask : DimTask
+    {
+        public DimContentMediaGalleriesTask() : base(new SqlDataProvider()) { }
+
+        public DimContentMediaGalleriesTask(SqlDataProvider dataProvider) : base(dataProvider) { }
+        
+        public override IReadOnlyCollection<string> DependsOn => new List<string>()
+        {
+            nameof(StageDifferencesContentMediaGalleriesTask)
+        };
+
+        protected override string DestinationTable => "DimContent";
+
+        private const string UpdateQuerySql = @"
+            IF EXISTS  (SELECT 1 FROM dbo.StagingDifferences_ContentMediaGalleries)
+            BEGIN
+                UPDATE dbo.DimContent
+                SET ParentContentId = differences.ParentContentId,
+                    [Name] = differences.[Name],
+                    [Subject] = differences.[Subject],
+                    ContentTypeKey = differences.ContentTypeKey,
+                    IsApproved = differences.IsApproved,
+                    [Status] = differences.[Status],
+                    CreatedDateUtc = differences.CreatedDateUtc,
+                    ContentSubType = differences.ContentSubType,
+                    ParentContentKey = differences.ParentContentKey
+                FROM dbo.StagingDifferences_ContentMediaGalleries differences
+                WHERE differences.ContentKey = DimContent.ContentKey
+            END";
+
+        protected override Query UpdateQuery => new Query($"{Name}-UpdateQuery", UpdateQuerySql);
+
+        private const string PopulateQuerySql = @"
+            SELECT staging.ApplicationId AS ContentId,
+                   staging.ApplicationId AS ParentContentId,
+                   staging.[Name],
+                   '' AS [Subject],
+                   ISNULL(ct.ContentTypeKey, 0) AS ContentTypeKey,
+                   staging.IsApproved,
+                   staging.[Status],
+                   staging.CreatedDateUtc,
+                   CAST(NULL AS NVARCHAR(100)) AS ContentSubType,
+                   CAST(0 AS BIGINT) AS ParentContentKey
+            FROM dbo.StagingMediaGalleries staging
+            LEFT OUTER JOIN dbo.DimContentType ct ON staging.ApplicationTypeId = ct.ContentTypeId AND ct.ParentContentTypeId = '00000000-0000-0000-0000-000000000000'
+            WHERE NOT EXISTS
+                    (SELECT 1
+                        FROM dbo.DimContent WITH (NOLOCK)
+                        WHERE ContentId = staging.ApplicationId)";
+
+        protected override Query PopulateQuery => new Query($"{Name}-PopulateQuery", PopulateQuerySql);
+
+        protected override string Procedure => "DimContent_InsertFromStagingMediaGalleries";
+    }
+}

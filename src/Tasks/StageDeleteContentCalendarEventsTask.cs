@@ -1,0 +1,157 @@
+using System.Collections.Generic;
+using Valbeto.ReportingETL.Data;
+
+namespace Valbeto.ReportingETL.Tasks
+{
+    public class StageDeleteContentCalendarEventsTask : DeleteTask
+    {
+        public StageDeleteContentCalendarEventsTask() : base(new SqlDataProvider())
+        {
+        }
+
+        public StageDeleteContentCalendarEventsTask(SqlDataProvider dataProvider) : base(dataProvider)
+        {
+        }
+
+        #region DeleteTask Implementation
+
+        public override IReadOnlyCollection<string> DependsOn => new[]
+        {
+            "StageReferenceCalendarEventsTask"
+        };
+
+        protected override string DeleteTable => "StagingDelete_CalendarEvents";
+
+        protected override string[] DeleteTableKeyColumn => new[]
+        {
+            "ContentKey"
+        };
+
+        private const string DeleteTablePopulateQuerySql = @"
+            SELECT ContentKey
+            FROM dbo.DimContent c
+            INNER JOIN dbo.DimContentType ct ON c.ContentTypeKey = ct.ContentTypeKey
+            WHERE ct.ContentTypeId = '07EEF79E-7081-4FD2-B548-6CDDD02E66B1'
+                AND NOT EXISTS (SELECT 1
+                                FROM dbo.StagingReference_CalendarEvents
+                                WHERE c.ContentId = ContentId)";
+        protected override Query DeleteTablePopulateQuery => new Query(Name + "-DeleteTablePopulateQuery", DeleteTablePopulateQuerySql);
+
+        private string DeleteQuerySql
+        {
+            get
+            {
+                return @"
+            IF EXISTS (SELECT 1 FROM dbo." + DeleteTable + @")
+            BEGIN
+                DELETE cv
+                FROM dbo.FactContentView cv 
+                WHERE EXISTS (SELECT 1 
+                              FROM dbo.DimContent c
+                              INNER JOIN dbo." + DeleteTable + @" d ON c.ParentContentKey = d.ContentKey
+                              WHERE cv.ContentKey = c.ContentKey);
+
+                DELETE cv
+                FROM dbo.FactContentView cv 
+                WHERE EXISTS (SELECT 1 
+                              FROM dbo." + DeleteTable + @" 
+                              WHERE cv.ContentKey = ContentKey);
+
+                DELETE ua
+                FROM dbo.FactUserActivity ua 
+                WHERE EXISTS (SELECT 1 
+                              FROM dbo.DimContent c
+                              INNER JOIN dbo." + DeleteTable + @" d ON c.ParentContentKey = d.ContentKey
+                              WHERE ua.PrimaryContentKey = c.ContentKey);
+
+                DELETE ua
+                FROM dbo.FactUserActivity ua 
+                WHERE EXISTS (SELECT 1 
+                              FROM dbo.DimContent c
+                              INNER JOIN dbo." + DeleteTable + @" d ON c.ParentContentKey = d.ContentKey
+                              WHERE ua.SecondaryContentKey = c.ContentKey);
+
+                DELETE ua
+                FROM dbo.FactUserActivity ua 
+                WHERE EXISTS (SELECT 1 
+                              FROM dbo." + DeleteTable + @" 
+                              WHERE ua.PrimaryContentKey = ContentKey);
+
+                DELETE ua
+                FROM dbo.FactUserActivity ua 
+                WHERE EXISTS (SELECT 1 
+                              FROM dbo." + DeleteTable + @" 
+                              WHERE ua.SecondaryContentKey = ContentKey);
+
+                DELETE r
+                FROM dbo.FactRating r 
+                WHERE EXISTS (SELECT 1 
+                              FROM dbo.DimContent c
+                              INNER JOIN dbo." + DeleteTable + @" d ON c.ParentContentKey = d.ContentKey
+                              WHERE r.ContentKey = c.ContentKey);
+
+                DELETE r
+                FROM dbo.FactRating r 
+                WHERE EXISTS (SELECT 1 
+                              FROM dbo." + DeleteTable + @" 
+                              WHERE r.ContentKey = ContentKey);
+
+                DELETE v
+                FROM dbo.FactVote v 
+                WHERE EXISTS (SELECT 1 
+                              FROM dbo.DimContent c
+                              INNER JOIN dbo." + DeleteTable + @" d ON c.ParentContentKey = d.ContentKey
+                              WHERE v.ContentKey = c.ContentKey);
+
+                DELETE v
+                FROM dbo.FactVote v 
+                WHERE EXISTS (SELECT 1 
+                              FROM dbo." + DeleteTable + @" 
+                              WHERE v.ContentKey = ContentKey);
+
+                DELETE ftr
+                FROM dbo.FactForumThreadReply ftr 
+                WHERE EXISTS (SELECT 1 
+                              FROM dbo.DimContent c
+                              INNER JOIN dbo." + DeleteTable + @" d ON c.ParentContentKey = d.ContentKey
+                              WHERE ftr.ContentKey = c.ContentKey);
+
+                DELETE ftr
+                FROM dbo.FactForumThreadReply ftr 
+                WHERE EXISTS (SELECT 1 
+                              FROM dbo." + DeleteTable + @" 
+                              WHERE ftr.ContentKey = ContentKey);
+
+                DELETE fc
+                FROM dbo.FactContent fc
+                WHERE EXISTS (SELECT 1 
+                              FROM dbo.DimContent c
+                              INNER JOIN dbo." + DeleteTable + @" d ON c.ParentContentKey = d.ContentKey
+                              WHERE fc.ContentKey = c.ContentKey);
+
+                DELETE c
+                FROM dbo.FactContent c
+                WHERE EXISTS (SELECT 1 
+                              FROM dbo." + DeleteTable + @" 
+                              WHERE c.ContentKey = ContentKey);
+
+                DELETE child
+                FROM dbo.DimContent child
+                WHERE EXISTS (SELECT 1 
+                              FROM dbo.DimContent c
+                              INNER JOIN dbo." + DeleteTable + @" d ON c.ParentContentKey = d.ContentKey
+                              WHERE child.ContentKey = c.ContentKey);
+
+                DELETE c
+                FROM dbo.DimContent c
+                WHERE EXISTS (SELECT 1
+                              FROM dbo." + DeleteTable + @"
+                              WHERE c.ContentKey = ContentKey);
+            END";
+            }
+        }
+        protected override Query DeleteQuery => new Query(Name + "-DeleteQuery", DeleteQuerySql);
+
+        #endregion
+    }
+}

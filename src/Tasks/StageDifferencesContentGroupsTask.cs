@@ -1,0 +1,72 @@
+using System;
+using System.Collections.Generic;
+using Valbeto.ReportingETL.Data;
+
+namespace Valbeto.ReportingETL.Tasks
+{
+    public class StageDifferencesContentGroupsTask : StageDifferencesTask
+    {
+        private const string PopulateQuerySql = @"
+            --DimContent FactContent StagingGroups Differences
+            SELECT c.ContentKey,
+                ISNULL(a.ApplicationKey,0) AS ApplicationKey,
+                ISNULL(container.ContainerKey, 0) AS ContainerKey,
+                staging.ContainerId AS ParentContentId,
+                staging.[Name] AS [Name],
+                '' AS [Subject],
+                ISNULL(ct.ContentTypeKey, 0) AS ContentTypeKey,
+                staging.IsApproved,
+                staging.[Status],
+                staging.CreatedDateUtc,
+                ISNULL(du.UserKey, 0) AS CreatedUserKey,
+                CAST(NULL AS NVARCHAR(100)) AS ContentSubType,
+                c.ContentKey AS ParentContentKey
+            FROM dbo.StagingGroups staging
+            INNER JOIN dbo.DimContent c ON staging.ContainerId = c.ContentId
+            LEFT OUTER JOIN dbo.FactContent fc ON c.ContentKey = fc.ContentKey
+            LEFT OUTER JOIN dbo.DimContentType ct ON staging.ContainerTypeId = ct.ContentTypeId AND ct.ParentContentTypeId = '00000000-0000-0000-0000-000000000000'
+            LEFT OUTER JOIN dbo.DimApplication a ON staging.ContainerId = a.ApplicationId
+            LEFT OUTER JOIN dbo.DimContainer container ON staging.ContainerId = container.ContainerId
+            LEFT OUTER JOIN dbo.DimUser du ON staging.CreatedUserId = du.MembershipId
+            WHERE c.ParentContentId      <>    staging.ContainerId
+                OR c.[Name]              <>    staging.[Name]
+                OR c.[Subject]           <>    ''
+                OR c.ContentTypeKey      <>    ISNULL(ct.ContentTypeKey, 0)
+                OR c.IsApproved          <>    staging.IsApproved
+                OR c.[Status]            <>    staging.[Status]
+                OR c.CreatedDateUtc      <>    staging.CreatedDateUtc
+                OR c.ContentSubType      IS NOT NULL
+                OR c.ParentContentKey    <>    c.ContentKey
+                OR fc.ContainerKey       <>    ISNULL(container.ContainerKey, 0)
+                OR fc.ApplicationKey     <>    ISNULL(a.ApplicationKey, 0)
+                OR fc.CreatedUserKey     <>    ISNULL(du.UserKey, 0)
+                OR fc.CreatedDateUtc     <>    staging.CreatedDateUtc";
+
+        public StageDifferencesContentGroupsTask() : base(new SqlDataProvider())
+        {
+        }
+
+        public StageDifferencesContentGroupsTask(SqlDataProvider dataProvider) : base(dataProvider)
+        {
+        }
+
+        public override IReadOnlyCollection<string> DependsOn => new[]
+        {
+            nameof(DimContainerGroupsTask),
+            nameof(DimApplicationGroupsTask),
+            nameof(DimUsersTask),
+            nameof(StageDeleteContainerGroupsTask),
+            nameof(DimContentTypesTask)
+        };
+
+        protected override string DestinationTable => "StagingDifferences_ContentGroups";
+
+        protected override string[] KeyColumns => new[] { "ContentKey" };
+
+        protected override string TargetConnectionString => ReportingETLConfiguration.TargetConnectionString;
+
+        protected override string SourceConnectionString => ReportingETLConfiguration.TargetConnectionString;
+
+        protected override Query PopulateQuery => new Query(Name + "-PopulateQuery", PopulateQuerySql);
+    }
+}

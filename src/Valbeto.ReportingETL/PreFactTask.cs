@@ -1,0 +1,65 @@
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using System.Threading;
+using System.Threading.Tasks;
+using Valbeto.ReportingETL.Data;
+
+namespace Valbeto.ReportingETL.Tasks
+{
+    public class PreFactTask : ReportingTask
+    {
+        private static readonly string ConnectionString = ReportingETLConfiguration.TargetConnectionString;
+        private readonly SqlDataProvider _dataProvider;
+
+        public PreFactTask()
+        {
+            _dataProvider = new SqlDataProvider();
+        }
+
+        public PreFactTask(SqlDataProvider dataProvider)
+        {
+            _dataProvider = dataProvider;
+        }
+
+        public override IReadOnlyCollection<string> DependsOn => new[] { "PostDimTask" };
+
+        private static List<SqlParameter> Parameters => new List<SqlParameter>
+        {
+            new SqlParameter("@IndexPlan", SqlDbType.TinyInt) { Value = Batch.Instance().IndexPlan },
+            new SqlParameter("@Category", SqlDbType.NVarChar, 40) { Value = "Fact" }
+        };
+
+        public override async Task Execute(CancellationToken cancellationToken)
+        {
+            await ExecutePhase("ScriptOutFactIndexes", ScriptOutIndexes, cancellationToken).ConfigureAwait(false);
+
+            await ExecutePhase("DropScriptedFactIndexes", DropScriptedIndexes, cancellationToken).ConfigureAwait(false);
+        }
+        private Task ScriptOutIndexes()
+        {
+            return _dataProvider.ExecuteProcedure(
+                "IndexPlan_ScriptOutIndexes",
+                ConnectionString,
+                Parameters
+            );
+        }
+        private Task DropScriptedIndexes()
+        {
+            const string sql
+                = @"
+                DECLARE @sql NVARCHAR(MAX)
+                SELECT @sql = Script
+                FROM dbo.ReportingIndexPlanScript
+                WHERE Category = @Category
+                    AND IndexPlan = @IndexPlan
+                    AND ScriptType = 'Drop'
+
+                EXEC sp_executesql @sql, N'@Category NVARCHAR(20), @IndexPlan TINYINT', @Category = @Category, @IndexPlan = @IndexPlan";
+
+            var dropScriptedIndexesQuery = new Query(Name + "-DropScriptedIndexes", sql, Parameters);
+
+            return _dataProvider.ExecuteSql(dropScriptedIndexesQuery, ConnectionString);
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using Valbeto.ReportingETL.Data;
+
+namespace Valbeto.ReportingETL.Tasks
+{
+    public abstract class StageDifferencesTask : StageTask
+    {
+        protected StageDifferencesTask(SqlDataProvider dataProvider)
+            : base(dataProvider)
+        { }
+    }
+}

@@ -1,0 +1,67 @@
+using Valbeto.ReportingETL.Data;
+
+namespace Valbeto.ReportingETL.Tasks
+{
+    /// <summary>
+    /// The dimension table containing all of the Knowledge Management Document records across the Communities
+    /// </summary>
+    public class DimContentKnowledgeManagementDocumentsTask: DimTask
+    {
+        private const string UpdateQuerySql =
+            @"
+            IF EXISTS  (SELECT 1 FROM dbo.StagingDifferences_ContentKnowledgeManagementDocuments)
+            BEGIN
+                UPDATE dbo.DimContent
+                SET ParentContentId = differences.ParentContentId,
+                    [Name] = differences.[Name],
+                    [Subject] = differences.[Subject],
+                    ContentTypeKey = differences.ContentTypeKey,
+                    IsApproved = differences.IsApproved,
+                    [Status] = differences.[Status],
+                    CreatedDateUtc = differences.CreatedDateUtc,
+                    ContentSubType = differences.ContentSubType,
+                    ParentContentKey = differences.ParentContentKey
+                FROM dbo.StagingDifferences_ContentKnowledgeManagementDocuments differences
+                WHERE differences.ContentKey = DimContent.ContentKey
+            END";
+            
+
+
+        private const string PopulateQuerySql =
+            @"
+            SELECT staging.ContentId AS ContentId,
+                   staging.ContentId AS ParentContentId,
+                   staging.[Name],
+                   staging.[Subject],
+                   ISNULL(ct.ContentTypeKey, 0) AS ContentTypeKey,
+                   staging.IsApproved,
+                   staging.[Status],
+                   staging.CreatedDateUtc,
+                   CAST(NULL AS NVARCHAR(100)) AS ContentSubType,
+                   CAST(0 AS BIGINT) AS ParentContentKey
+            FROM dbo.StagingKnowledgeManagementDocuments staging
+            LEFT OUTER JOIN dbo.DimContentType ct ON staging.ContentTypeId = ct.ContentTypeId AND ct.ParentContentTypeId = '00000000-0000-0000-0000-000000000000'
+            WHERE NOT EXISTS
+                    (SELECT 1
+                        FROM dbo.DimContent WITH (NOLOCK)
+                        WHERE ContentId = staging.ContentId)";
+
+        public DimContentKnowledgeManagementDocumentsTask() : base(new SqlDataProvider())
+        {
+        }
+
+        public DimContentKnowledgeManagementDocumentsTask(SqlDataProvider dataProvider) : base(dataProvider)
+        {
+        }
+
+        public override System.Collections.Generic.IReadOnlyCollection<string> DependsOn =>
+            new[] {"StageDifferencesContentKnowledgeManagementDocumentsTask"};
+
+        protected override string DestinationTable => "DimContent";
+        protected override Query UpdateQuery => new Query(Name + "-UpdateQuery", UpdateQuerySql);
+        protected override Query PopulateQuery => new Query(Name + "-PopulateQuery", PopulateQuerySql);
+
+        protected override string Procedure => "DimContent_InsertFromStagingKnowledgeManagementDocuments";
+
+    }
+}

@@ -1,0 +1,130 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using Valbeto.ReportingETL.Data;
+
+namespace Valbeto.ReportingETL.Tasks
+{
+    public class FactContentCalendarEventsTask : FactTask
+    {
+
+        private const string UpdateQuerySql = @"
+            IF EXISTS(SELECT 1 FROM dbo.StagingDifferences_ContentCalendarEvents)
+            BEGIN
+                UPDATE dbo.FactContent
+                SET ContainerKey                =    differences.ContainerKey,
+                    ApplicationKey              =    differences.ApplicationKey,
+                    CreatedUserKey              =    differences.CreatedUserKey,
+                    CreatedDateUtc              =    differences.CreatedDateUtc,
+                    CreatedDateKey              =    ISNULL(dd.DateKey,19000101),
+                    CreatedTimeOfDayKey         =    CASE WHEN dd.DateKey IS NULL THEN 0 ELSE ISNULL(dtod.TimeOfDayKey,0) END
+                FROM dbo.StagingDifferences_ContentCalendarEvents differences
+                LEFT OUTER JOIN dbo.DimDate dd ON CAST(DATEADD(mi,@DateTimeOffSet,differences.CreatedDateUtc) AS DATE) = dd.FullDate
+                LEFT OUTER JOIN dbo.DimTimeOfDay dtod ON SUBSTRING(CONVERT(NVARCHAR(20),DATEADD(mi,@DateTimeOffSet,differences.CreatedDateUtc),120),12,20) = dtod.TimeOfDay
+                WHERE differences.ContentKey = FactContent.ContentKey
+            END";
+
+        private const string PopulateStagingNewQuerySql = @"
+            SELECT  content.ContentKey,
+                    ISNULL(da.ApplicationKey, 0) AS ApplicationKey,
+                    ISNULL(container.ContainerKey, 0) AS ContainerKey,
+                    ISNULL(du.UserKey, 0) AS CreatedUserKey,
+                    staging.CreatedDateUtc,
+                    ISNULL(dd.DateKey,19000101) AS CreatedDateKey,
+                    CASE WHEN dd.DateKey IS NULL THEN 0 ELSE ISNULL(dtod.TimeOfDayKey,0) END AS CreatedTimeOfDayKey
+            FROM     dbo.StagingCalendarEvents staging
+            INNER JOIN dbo.DimContent content ON staging.ContentId = content.ContentId
+            LEFT OUTER JOIN dbo.DimApplication da ON staging.ApplicationId = da.ApplicationId
+            LEFT OUTER JOIN dbo.DimContainer container ON staging.ContainerId = container.ContainerId
+            LEFT OUTER JOIN dbo.DimUser du ON staging.CreatedUserId = du.MembershipId
+            LEFT OUTER JOIN dbo.DimDate dd ON CAST(DATEADD(mi,@DateTimeOffSet,staging.CreatedDateUtc) AS DATE) = dd.FullDate
+            LEFT OUTER JOIN dbo.DimTimeOfDay dtod ON SUBSTRING(CONVERT(NVARCHAR(20),DATEADD(mi,@DateTimeOffSet,staging.CreatedDateUtc),120),12,20) = dtod.TimeOfDay
+            WHERE   NOT EXISTS
+                    (SELECT 1
+                     FROM dbo.FactContent
+                     WHERE content.ContentKey = ContentKey)";
+
+        private const string PopulateQuerySql = @"
+            SELECT  ContentKey,
+                    ApplicationKey,
+                    ContainerKey,
+                    CreatedUserKey,
+                    CreatedDateUtc,
+                    CreatedDateKey,
+                    CreatedTimeOfDayKey
+            FROM    dbo.StagingNew_FactContentCalendarEvents staging
+            WHERE HasError = 0
+            ORDER BY ContentKey";
+
+        public FactContentCalendarEventsTask()
+            : base(new SqlDataProvider())
+        {
+        }
+
+        public FactContentCalendarEventsTask(SqlDataProvider dataProvider)
+            : base(dataProvider)
+        {
+        }
+
+        public override IReadOnlyCollection<string> DependsOn
+        {
+            get { return new[] { nameof(PostDimTask), nameof(PreFactTask) }; }
+        }
+
+        protected override string[] StagingNewKeyColumns
+        {
+            get { return new[] { "ContentKey" }; }
+        }
+
+        protected override string DestinationTable
+        {
+            get { return "FactContent"; }
+        }
+
+        protected override string StagingNewTable
+        {
+            get { return "StagingNew_FactContentCalendarEvents"; }
+        }
+
+        protected override Query UpdateQuery
+        {
+            get { return new Query(Name + "-UpdateQuery", UpdateQuerySql, Parameters); }
+        }
+
+        protected override Query PopulateStagingNewQuery
+        {
+            get { return new Query(Name + "-PopulateQuery", PopulateStagingNewQuerySql, Parameters); }
+        }
+
+        protected override Query PopulateQuery
+        {
+            get { return new Query(Name + "-PopulateQuery", PopulateQuerySql); }
+        }
+
+        protected override string Procedure
+        {
+            get { return "dbo.FactContent_InsertFromStagingNew_FactContentCalendarEvents"; }
+        }
+
+        protected override List<BatchControl> Controls
+        {
+            get { return GetBatchControl(); }
+        }
+
+        private List<BatchControl> GetBatchControl()
+        {
+            var c = Batch.Instance();
+            return new List<BatchControl>
+            {
+                new BatchControl
+                {
+                    ControlName = "CalendarEventRowVersionControl",
+                    ControlValue = "0x" + BitConverter.ToString(c.CalendarEventMaxRowVersionControl == null ||
+                    c.CalendarEventMaxRowVersionControl.Length == 0
+                        ? c.CalendarEventRowVersionControl
+                        : c.CalendarEventMaxRowVersionControl).Replace("-", "")
+                }
+            };
+        }
+    }
+}
