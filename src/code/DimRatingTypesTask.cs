@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 
 using Valbeto.ReportingETL.Data;
-using Valbeto.ReportingETL.Tasks.Common;
 
 
 namespace Valbeto.ReportingETL.Tasks

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 
 using Valbeto.ReportingETL.Data;
-using Valbeto.ReportingETL.Tasks.Common;
 
 
 namespace Valbeto.ReportingETL.Tasks

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using Valbeto.ReportingETL.Data;
-using Valbeto.ReportingETL.Data.Utils;
 
 namespace Valbeto.ReportingETL.Tasks
 {

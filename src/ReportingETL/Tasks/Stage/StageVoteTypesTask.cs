@@ -1,6 +1,5 @@
 using System;
 using Valbeto.ReportingETL.Data;
-using Valbeto.ReportingETL.Data.Utils;
 
 namespace Valbeto.ReportingETL.Tasks
 {

@@ -1,0 +1,12 @@
+namespace Valbeto.ReportingETL.Tasks
+{
+    /// <summary>
+    /// The outcome of a task's execution.
+    /// </summary>
+    public enum TaskResult
+    {
+        Success,
+        Failed,
+        Skipped
+    }
+}
