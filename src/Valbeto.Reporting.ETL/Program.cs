@@ -166,15 +166,10 @@ namespace Valbeto.ReportingETL
         {
             InitaliseLogLevel();
 
-            if (tasks.Any())
-            {
-                throw new NotImplementedException();
-            }
-
-            var runner = new TaskRunner(LoadAvailalbleTasks());
+            var runner = new TaskRunner(LoadAvailalbleTasks().Where(x => !tasks.Any() || tasks.Contains(x.Name)));
             try
             {
-                await runner.Run(_cancellationTokenSource.Token, false).ConfigureAwait(false);
+                await runner.Run(_cancellationTokenSource.Token, tasks.Any()).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
             {
@@ -192,7 +187,7 @@ namespace Valbeto.ReportingETL
         private static void ReportFinalStatus(IReadOnlyList<TaskExecution> results)
         {
             var originalColor = Console.ForegroundColor;
-            var maxNameWidth = results.Where(x => x.Result != TaskResult.Skipped).Max(x => x.Name.Length);
+            var maxNameWidth = results.Where(x => x.Result != TaskResult.Skipped).Select(x => x.Name.Length).DefaultIfEmpty().Max();
 
             Console.WriteLine();
             Console.WriteLine("=================================");

@@ -146,6 +146,15 @@ namespace Valbeto.ReportingETL.Tasks
         public async Task Run(CancellationToken cancellationToken = default, bool continueOnMissingDependency = false)
         {
             const int batchSize = 3;
+            if (continueOnMissingDependency)
+            {
+                var taskNames = new HashSet<string>(_readyToRun.Concat(_blockedTasks.Keys).Select(x => x.Name));
+                foreach (var blocked in _blockedTasks.ToArray())
+                {
+                    if (blocked.Value.RemoveAll(x => !taskNames.Contains(x)) > 0 && !blocked.Value.Any() && _blockedTasks.TryRemove(blocked.Key, out _))
+                        _readyToRun.Enqueue(blocked.Key);
+                }
+            }
             do
             {
                 var executingTasks = new List<Task>();
@@ -187,10 +196,10 @@ namespace Valbeto.ReportingETL.Tasks
                 }
                 catch (Exception ex)
                 {
-                    OnTaskFailed(start, task, ex);
+                    lock (_status) OnTaskFailed(start, task, ex);
                 }
 
-                if (suceeded) OnTaskComplete(start, task);
+                if (suceeded) lock (_status) OnTaskComplete(start, task);
             }
         }
 
@@ -230,8 +239,8 @@ namespace Valbeto.ReportingETL.Tasks
 
             foreach (var failed in _blockedTasks.Where(X => X.Value.Contains(task.Name)).ToArray())
             {
-                OnTaskSkipped(start, failed.Key, task.Name);
-                _blockedTasks.TryRemove(failed.Key, out _);
+                if (_blockedTasks.TryRemove(failed.Key, out _))
+                    OnTaskSkipped(start, failed.Key, task.Name);
             }
         }
 
@@ -243,8 +252,8 @@ namespace Valbeto.ReportingETL.Tasks
 
             foreach (var failed in _blockedTasks.Where(X => X.Value.Contains(task.Name)).ToArray())
             {
-                OnTaskSkipped(start, failed.Key, task.Name);
-                _blockedTasks.TryRemove(failed.Key, out _);
+                if (_blockedTasks.TryRemove(failed.Key, out _))
+                    OnTaskSkipped(start, failed.Key, task.Name);
             }
         }
     }
