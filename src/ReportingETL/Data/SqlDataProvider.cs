@@ -19,23 +19,11 @@ namespace Valbeto.ReportingETL.Data
         /// <param name="query">The query; its parameters receive any output values.</param>
         /// <param name="connectionString">The database to run it on.</param>
         /// <returns>The number of rows affected.</returns>
-        public async Task<int> ExecuteSql(Query query, string connectionString)
+        public Task<int> ExecuteSql(Query query, string connectionString)
         {
             LogQuery(query);
 
-            using (var connection = new SqlConnection(connectionString))
-            using (var command = CreateCommand(query.Sql, CommandType.Text, connection, query.Parameters))
-            {
-                await connection.OpenAsync().ConfigureAwait(false);
-                try
-                {
-                    return await command.ExecuteNonQueryAsync().ConfigureAwait(false);
-                }
-                finally
-                {
-                    command.Parameters.Clear();
-                }
-            }
+            return ExecuteNonQuery(query.Sql, CommandType.Text, connectionString, query.Parameters);
         }
 
         /// <summary>
@@ -45,23 +33,11 @@ namespace Valbeto.ReportingETL.Data
         /// <param name="connectionString">The database to run it on.</param>
         /// <param name="parameters">The parameters of the procedure.</param>
         /// <returns>The number of rows affected.</returns>
-        public async Task<int> ExecuteProcedure(string procedure, string connectionString, List<SqlParameter> parameters)
+        public Task<int> ExecuteProcedure(string procedure, string connectionString, List<SqlParameter> parameters)
         {
             Log.Debug("Executing procedure {Procedure}", procedure);
 
-            using (var connection = new SqlConnection(connectionString))
-            using (var command = CreateCommand(procedure, CommandType.StoredProcedure, connection, parameters))
-            {
-                await connection.OpenAsync().ConfigureAwait(false);
-                try
-                {
-                    return await command.ExecuteNonQueryAsync().ConfigureAwait(false);
-                }
-                finally
-                {
-                    command.Parameters.Clear();
-                }
-            }
+            return ExecuteNonQuery(procedure, CommandType.StoredProcedure, connectionString, parameters);
         }
 
         /// <summary>
@@ -126,6 +102,23 @@ namespace Valbeto.ReportingETL.Data
         #endregion
 
         #region Private Methods
+        private static async Task<int> ExecuteNonQuery(string commandText, CommandType commandType, string connectionString, IEnumerable<SqlParameter> parameters)
+        {
+            using (var connection = new SqlConnection(connectionString))
+            using (var command = CreateCommand(commandText, commandType, connection, parameters))
+            {
+                await connection.OpenAsync().ConfigureAwait(false);
+                try
+                {
+                    return await command.ExecuteNonQueryAsync().ConfigureAwait(false);
+                }
+                finally
+                {
+                    command.Parameters.Clear();
+                }
+            }
+        }
+
         private static SqlCommand CreateCommand(string commandText, CommandType commandType, SqlConnection connection, IEnumerable<SqlParameter> parameters)
         {
             var command = new SqlCommand(commandText, connection)
