@@ -65,6 +65,11 @@ namespace Valbeto.ReportingETL.Tasks
 
         protected override Query DeleteQuery => new Query(Name + "-DeleteQuery", DeleteQuerySql);
 
+        private string ChildContentExists(string keyColumn) => @"OR EXISTS (SELECT 1
+                              FROM dbo.DimContent c
+                              INNER JOIN dbo." + DeleteTable + @" d ON c.ParentContentKey = d.ContentKey
+                              WHERE " + keyColumn + @" = c.ContentKey)";
+
         private string DeleteQuerySql => @"
             IF EXISTS (SELECT 1 FROM dbo." + DeleteTable + @")
             BEGIN
@@ -72,43 +77,43 @@ namespace Valbeto.ReportingETL.Tasks
 				FROM dbo.FactContentView cv
                 WHERE EXISTS (SELECT 1
                               FROM dbo." + DeleteTable + @"
-							  WHERE cv.ContentKey = ContentKey);
+							  WHERE cv.ContentKey = ContentKey) " + ChildContentExists("cv.ContentKey") + @";
 
                 DELETE ua
                 FROM dbo.FactUserActivity ua
                 WHERE EXISTS (SELECT 1
                               FROM dbo." + DeleteTable + @"
-							  WHERE ua.PrimaryContentKey = ContentKey);
+							  WHERE ua.PrimaryContentKey = ContentKey) " + ChildContentExists("ua.PrimaryContentKey") + @";
 
                 DELETE ua
                 FROM dbo.FactUserActivity ua
                 WHERE EXISTS (SELECT 1
                               FROM dbo." + DeleteTable + @"
-							  WHERE ua.SecondaryContentKey = ContentKey);
+							  WHERE ua.SecondaryContentKey = ContentKey) " + ChildContentExists("ua.SecondaryContentKey") + @";
 
                 DELETE r 
 				FROM dbo.FactRating r
                 WHERE EXISTS (SELECT 1
                               FROM dbo." + DeleteTable + @"
-							  WHERE r.ContentKey = ContentKey);
+							  WHERE r.ContentKey = ContentKey) " + ChildContentExists("r.ContentKey") + @";
 
                 DELETE v 
 				FROM dbo.FactVote v
                 WHERE EXISTS (SELECT 1
                               FROM dbo." + DeleteTable + @"
-							  WHERE v.ContentKey = ContentKey);
+							  WHERE v.ContentKey = ContentKey) " + ChildContentExists("v.ContentKey") + @";
 
                 DELETE h 
 				FROM dbo.FactHelpfulness h
                 WHERE EXISTS (SELECT 1
                               FROM dbo." + DeleteTable + @"
-							  WHERE h.ContentKey = ContentKey);
+							  WHERE h.ContentKey = ContentKey) " + ChildContentExists("h.ContentKey") + @";
 
                 DELETE ftr
 				FROM dbo.FactForumThreadReply ftr
                 WHERE EXISTS (SELECT 1
                               FROM dbo." + DeleteTable + @"
-							  WHERE ftr.ContentKey = ContentKey);;
+							  WHERE ftr.ContentKey = ContentKey) " + ChildContentExists("ftr.ContentKey") + @";;
 
                 DELETE fc
                 FROM dbo.FactContent fc
