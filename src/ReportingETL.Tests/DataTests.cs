@@ -22,7 +22,7 @@ namespace Valbeto.ReportingETL.Tests
             StandIn.Use(StandIn.DemoRules.Replace("\"IndexPlanUserActivity\"", "\"NotAControl\""));
             await Assert.ThrowsAsync<InvalidOperationException>(() => Batch.Instance().CreateBatch());
 
-            StandIn.Use(StandIn.DemoRules);
+            StandIn.Use(StandIn.DemoRules.Replace("[\"ArticleCollectionRowVersionControl\", \"0x0000000000000400\"]", "[\"ArticleCollectionRowVersionControl\", null]"));
             var batch = Batch.Instance();
             await batch.CreateBatch();
 
@@ -31,6 +31,7 @@ namespace Valbeto.ReportingETL.Tests
             Assert.Equal(new byte[] { 0, 0, 0, 0, 0, 0, 0x07, 0xD0 }, batch.MaxRowVersionControl);
             Assert.Equal(new byte[] { 0, 0, 0, 0, 0, 0, 0x03, 0xE8 }, batch.BlogRowVersionControl);
             Assert.Equal(new DateTime(2026, 12, 10, 6, 0, 0), batch.MaxLastUpdatedDateUtcControl);
+            Assert.Empty(batch.ArticleCollectionRowVersionControl);
 
             await batch.CloseBatch();
             var journal = StandIn.Journal;

@@ -67,6 +67,7 @@ namespace Valbeto.ReportingETL.Data
         
         public async Task<IList<BatchControl>> SetControlValues(int batchId)
         {
+            BatchControls.Clear();
             await GetMaxControlValuesFromSource().ConfigureAwait(false);
             await GetControlValuesFromTarget().ConfigureAwait(false);
             await SaveControlValuesToTarget(batchId).ConfigureAwait(false);
@@ -282,7 +283,7 @@ namespace Valbeto.ReportingETL.Data
             BatchControls.Add(new BatchControl
             {   
                 ControlName = (string)dr["ControlName"],
-                ControlValue = (string)dr["ControlValue"]
+                ControlValue = dr["ControlValue"] as string
             });
         }
         #endregion
