@@ -54,19 +54,25 @@ namespace Valbeto.ReportingETL.Data
             using (var connection = new SqlConnection(connectionString))
             using (var command = CreateCommand(query.Sql, CommandType.Text, connection, query.Parameters))
             {
-                await connection.OpenAsync().ConfigureAwait(false);
-                using (var reader = await command.ExecuteReaderAsync().ConfigureAwait(false))
+                try
                 {
-                    while (await reader.ReadAsync().ConfigureAwait(false))
+                    await connection.OpenAsync().ConfigureAwait(false);
+                    using (var reader = await command.ExecuteReaderAsync().ConfigureAwait(false))
                     {
-                        controlValues.Add(new BatchControl
+                        while (await reader.ReadAsync().ConfigureAwait(false))
                         {
-                            ControlName = Convert.ToString(reader["ControlName"]),
-                            ControlValue = Convert.ToString(reader["ControlValue"])
-                        });
+                            controlValues.Add(new BatchControl
+                            {
+                                ControlName = Convert.ToString(reader["ControlName"]),
+                                ControlValue = Convert.ToString(reader["ControlValue"])
+                            });
+                        }
                     }
                 }
-                command.Parameters.Clear();
+                finally
+                {
+                    command.Parameters.Clear();
+                }
             }
 
             return controlValues;
@@ -85,18 +91,24 @@ namespace Valbeto.ReportingETL.Data
             using (var connection = new SqlConnection(dataLoad.SourceConnectionString))
             using (var command = CreateCommand(dataLoad.Query.Sql, CommandType.Text, connection, dataLoad.Query.Parameters))
             {
-                await connection.OpenAsync().ConfigureAwait(false);
-                using (var reader = await command.ExecuteReaderAsync().ConfigureAwait(false))
+                try
                 {
-                    if (reader.HasRows)
+                    await connection.OpenAsync().ConfigureAwait(false);
+                    using (var reader = await command.ExecuteReaderAsync().ConfigureAwait(false))
                     {
-                        if (string.IsNullOrEmpty(dataLoad.Procedure))
-                            await BulkCopy(dataLoad, reader).ConfigureAwait(false);
-                        else
-                            await ExecuteProcedurePerRow(dataLoad, reader).ConfigureAwait(false);
+                        if (reader.HasRows)
+                        {
+                            if (string.IsNullOrEmpty(dataLoad.Procedure))
+                                await BulkCopy(dataLoad, reader).ConfigureAwait(false);
+                            else
+                                await ExecuteProcedurePerRow(dataLoad, reader).ConfigureAwait(false);
+                        }
                     }
                 }
-                command.Parameters.Clear();
+                finally
+                {
+                    command.Parameters.Clear();
+                }
             }
         }
         #endregion
@@ -107,9 +119,9 @@ namespace Valbeto.ReportingETL.Data
             using (var connection = new SqlConnection(connectionString))
             using (var command = CreateCommand(commandText, commandType, connection, parameters))
             {
-                await connection.OpenAsync().ConfigureAwait(false);
                 try
                 {
+                    await connection.OpenAsync().ConfigureAwait(false);
                     return await command.ExecuteNonQueryAsync().ConfigureAwait(false);
                 }
                 finally
