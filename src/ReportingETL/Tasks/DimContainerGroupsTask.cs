@@ -41,7 +41,7 @@ namespace Valbeto.ReportingETL.Tasks
                     staging.CreatedDateUtc,
                     staging.[Status],
                     staging.DefaultExcludedContainer,
-                    ISNULL((SELECT ContainerKey FROM DimContainer WHERE staging.ContainerId = ContainerId), 0) AS ParentContainerKey
+                    ISNULL((SELECT ContainerKey FROM DimContainer WHERE staging.ParentContainerId = ContainerId), 0) AS ParentContainerKey
             FROM     dbo.StagingGroups staging
             LEFT OUTER JOIN dbo.DimContainerType ct ON staging.ContainerTypeId = ct.ContainerTypeId
             WHERE   HasDimContainerError = 0
