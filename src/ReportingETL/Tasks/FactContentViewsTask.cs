@@ -19,8 +19,8 @@ namespace Valbeto.ReportingETL.Tasks
                 LEFT OUTER JOIN dbo.DimTimeOfDay dtod ON SUBSTRING(CONVERT(NVARCHAR(20),DATEADD(mi,@DateTimeOffSet,differences.ViewDateUtc),120),12,20) = dtod.TimeOfDay
                 WHERE   differences.ContentKey       =       FactContentView.ContentKey
                     AND differences.ViewUserKey      =       FactContentView.ViewUserKey
-                    AND dd.DateKey					 =       FactContentView.ViewDateKey
-					AND dtod.TimeOfDayKey			 =		 FactContentView.ViewTimeOfDayKey
+                    AND ISNULL(dd.DateKey,19000101)	 =       FactContentView.ViewDateKey
+					AND CASE WHEN dd.DateKey IS NULL THEN 0 ELSE ISNULL(dtod.TimeOfDayKey,0) END = FactContentView.ViewTimeOfDayKey
             END";
 
         private const string PopulateStagingNewQuerySql
@@ -43,8 +43,8 @@ namespace Valbeto.ReportingETL.Tasks
                      FROM dbo.FactContentView cv
                      WHERE dc.ContentKey = cv.ContentKey
                         AND ISNULL(du.UserKey, 0) = cv.ViewUserKey
-                        AND dd.DateKey = cv.ViewDateKey
-						AND dtod.TimeOfDayKey = cv.ViewTimeOfDayKey)";
+                        AND ISNULL(dd.DateKey,19000101) = cv.ViewDateKey
+						AND CASE WHEN dd.DateKey IS NULL THEN 0 ELSE ISNULL(dtod.TimeOfDayKey,0) END = cv.ViewTimeOfDayKey)";
 
         private const string PopulateQuerySql
             = @"
