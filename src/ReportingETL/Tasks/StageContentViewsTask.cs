@@ -36,7 +36,7 @@ namespace Valbeto.ReportingETL.Tasks
 
 			SELECT @MinViewRowVersionId = MIN(RowVersionId)
 			FROM dbo.te_Content_Views
-			WHERE CreatedUtcDate >= DATEADD(DAY, 1, @MinViewUtcDate)
+			WHERE CreatedUtcDate >= @MinViewUtcDate
 
             IF ( @MinDailyStatsViewUtcDate < @MinViewUtcDate AND @SourceLastUpdatedUtcDate < @MinViewUtcDate ) 
             OR ( @MinViewUtcDate IS NULL AND @MinDailyStatsViewUtcDate IS NOT NULL)
