@@ -11,7 +11,8 @@ namespace Valbeto.ReportingETL.Tasks
             INNER JOIN dbo.DimContentType ct ON c.ContentTypeKey = ct.ContentTypeKey
             WHERE ct.ContentTypeId = 'E9ED4118-60ED-4F2B-A026-5705B8793D05'
                 AND NOT EXISTS (SELECT 1
-                                FROM dbo.StagingReference_Users)";
+                                FROM dbo.StagingReference_Users
+                                WHERE c.ContentId = MembershipId)";
 
         public StageDeleteContentUsersTask() : base(new SqlDataProvider())
         { }
