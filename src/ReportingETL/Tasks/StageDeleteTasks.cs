@@ -734,6 +734,17 @@ namespace Valbeto.ReportingETL.Tasks
                                 AND EXISTS (SELECT 1 
                                             FROM dbo.{DeleteTable} 
                                             WHERE container.CreatedUserKey = UserKey));
+
+				DELETE h
+				FROM dbo.FactHelpfulness h
+				WHERE EXISTS (SELECT 1 
+							  FROM dbo.FactContainer container
+							  INNER JOIN dbo.FactApplication a ON container.ContainerKey = a.ContainerKey
+							  INNER JOIN dbo.FactContent c ON a.ApplicationKey = c.ApplicationKey
+							  WHERE h.ContentKey = c.ContentKey
+                                AND EXISTS (SELECT 1 
+                                            FROM dbo.{DeleteTable} 
+                                            WHERE container.CreatedUserKey = UserKey));
 				
 				DELETE a
                 FROM dbo.FactArticle a 
