@@ -35,7 +35,7 @@ namespace Valbeto.ReportingETL.Tasks
                     staging.[Status]
             FROM dbo.StagingApplications staging
             INNER JOIN dbo.DimApplication a ON staging.ApplicationId = a.ApplicationId
-            INNER JOIN dbo.DimContainer c ON staging.ContainerId = c.ContainerId
+            LEFT OUTER JOIN dbo.DimContainer c ON staging.ContainerId = c.ContainerId
             INNER JOIN dbo.FactApplication fa ON a.ApplicationKey = fa.ApplicationKey
             LEFT OUTER JOIN dbo.DimApplicationType dat ON staging.ApplicationTypeId = dat.ApplicationTypeId
             LEFT OUTER JOIN dbo.DimUser du ON staging.CreatedUserId = du.MembershipId
