@@ -32,9 +32,9 @@ namespace Valbeto.ReportingETL.Tasks
                 OR (kma.RowVersionId >= @StartKnowledgeManagementCollectionRowVersionId AND kma.RowVersionId <= @EndKnowledgeManagementCollectionRowVersionId)";
 
         private const string GetMaxControlValuesQuerySql = @"
-            SELECT 'KnowledgeManagementDocumentCommentRowVersionControl' AS ControlName,
+            SELECT 'KnowledgeManagementDocumentMaxRowVersionControl' AS ControlName,
                     CONVERT(NVARCHAR(50), MAX(RowVersionId), 1) AS ControlValue
-            FROM dbo.StagingKnowledgeManagementDocumentComments";
+            FROM dbo.StagingKnowledgeManagementDocuments";
 
         public StageKnowledgeManagementDocumentsTask() : base(new SqlDataProvider())
         {
