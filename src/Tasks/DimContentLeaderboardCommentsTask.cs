@@ -68,7 +68,7 @@ namespace Valbeto.ReportingETL.Tasks
         public override IReadOnlyCollection<string> DependsOn =>
             new[]
             {
-                nameof(StageDifferencesContentBlogPostCommentsTask)
+                nameof(StageDifferencesContentLeaderboardCommentsTask)
             };
 
         protected override string DestinationTable => "DimContent";
