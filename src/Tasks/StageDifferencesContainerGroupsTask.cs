@@ -16,12 +16,13 @@ namespace Valbeto.ReportingETL.Tasks
                     staging.CreatedDateUtc,
                     staging.[Status],
                     staging.DefaultExcludedContainer,
-                    c.ContainerKey AS ParentContainerKey
+                    ISNULL(pc.ContainerKey, 0) AS ParentContainerKey
             FROM dbo.StagingGroups staging
             INNER JOIN dbo.DimContainer c ON staging.ContainerId = c.ContainerId
             INNER JOIN dbo.FactContainer fc ON c.ContainerKey = fc.ContainerKey
             LEFT OUTER JOIN dbo.DimContainerType ct ON staging.ContainerTypeId = ct.ContainerTypeId
             LEFT OUTER JOIN dbo.DimUser du ON staging.CreatedUserId = du.MembershipId
+            LEFT OUTER JOIN dbo.DimContainer pc ON staging.ParentContainerId = pc.ContainerId
             WHERE c.ParentContainerId            <>    staging.ParentContainerId
                 OR c.[Name]                      <>    staging.[Name]
                 OR c.ContainerTypeKey            <>    ISNULL(ct.ContainerTypeKey, 0)
@@ -29,7 +30,7 @@ namespace Valbeto.ReportingETL.Tasks
                 OR c.CreatedDateUtc              <>    staging.CreatedDateUtc
                 OR c.[Status]                    <>    staging.[Status]
                 OR c.DefaultExcludedContainer    <>    staging.DefaultExcludedContainer
-                OR c.ParentContainerKey          <>    c.ContainerKey 
+                OR c.ParentContainerKey          <>    ISNULL(pc.ContainerKey, 0) 
                 OR fc.CreatedDateUtc             <>    staging.CreatedDateUtc";
 
         public StageDifferencesContainerGroupsTask() : base(new SqlDataProvider())
