@@ -247,7 +247,7 @@ namespace Valbeto.ReportingETL.Tasks
                                        FROM dbo.{DeleteTable});
 
                 DELETE
-                FROM dbo.FactMediaGaleryB
+                FROM dbo.FactMediaGalleryB
                 WHERE ContainerKey IN (SELECT ContainerKey
                                        FROM dbo.{DeleteTable});
 
