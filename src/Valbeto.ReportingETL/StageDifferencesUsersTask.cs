@@ -18,6 +18,7 @@ namespace Valbeto.ReportingETL.Tasks
             INNER JOIN dbo.DimUser u ON staging.MembershipId = u.MembershipId
             INNER JOIN dbo.FactUser fu ON u.UserKey = fu.UserKey
             WHERE   u.Username              <>    staging.Username
+                OR  u.DisplayName           <>    staging.DisplayName
                 OR  u.EmailAddress          <>    staging.EmailAddress
                 OR  u.AccountStatus         <>    staging.AccountStatus
                 OR  u.CreatedDateUtc        <>    staging.CreatedDateUtc
