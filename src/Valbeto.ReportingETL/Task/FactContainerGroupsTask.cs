@@ -48,7 +48,7 @@ namespace Valbeto.ReportingETL.Tasks
 
         protected override string Procedure
         {
-            get { return "dbo.FactContent_InsertFromStagingNew_FactContentGroups"; }
+            get { return "dbo.FactContainer_InsertFromStagingNew_FactContainerGroups"; }
         }
 
         protected override List<BatchControl> Controls
