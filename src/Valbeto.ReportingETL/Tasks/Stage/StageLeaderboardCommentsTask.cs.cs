@@ -74,9 +74,9 @@ namespace Valbeto.ReportingETL.Tasks
                     c.CreatedUtcDate AS CreatedDateUtc,
                     CAST(CASE WHEN c.IsHidden = 0 AND c.IsApproved = 1 THEN 1 ELSE 0 END AS BIT) AS IsApproved,
                     CAST(CASE WHEN l.StartDisplayUtcDate IS NULL AND l.EndDisplayUtcDate IS NULL THEN 1 
-                    WHEN l.StartDisplayUtcDate IS NULL AND l.EndDisplayUtcDate < GETUTCDATE() THEN 1 
-                    WHEN l.StartDisplayUtcDate > GETUTCDATE() AND l.EndDisplayUtcDate IS NULL THEN 1 
-                    WHEN l.StartDisplayUtcDate > GETUTCDATE() AND l.EndDisplayUtcDate < GETUTCDATE() THEN 1 ELSE 0 END AS BIT) AS IsActive,
+                    WHEN l.StartDisplayUtcDate IS NULL AND l.EndDisplayUtcDate > GETUTCDATE() THEN 1 
+                    WHEN l.StartDisplayUtcDate < GETUTCDATE() AND l.EndDisplayUtcDate IS NULL THEN 1 
+                    WHEN l.StartDisplayUtcDate < GETUTCDATE() AND l.EndDisplayUtcDate > GETUTCDATE() THEN 1 ELSE 0 END AS BIT) AS IsActive,
                     CASE cc.IsEnabled WHEN 1 THEN 'Active' ELSE 'InActive' END AS [Status],
                     CAST(ISNULL(u.MembershipID, '00000000-0000-0000-0000-000000000000') AS UNIQUEIDENTIFIER) AS CreatedUserId,
                     ISNULL(g.NodeId, (SELECT TOP 1 NodeId FROM dbo.cs_Groups WHERE ParentGroupID = -1)) AS ContainerId,
