@@ -63,9 +63,9 @@ namespace Valbeto.ReportingETL.Tasks
                     l.CreatedUtcDate AS CreatedDateUtc,
                     CAST('True' AS BIT) AS IsApproved,
                     CASE WHEN l.StartDisplayUtcDate IS NULL AND l.EndDisplayUtcDate IS NULL THEN 'Active' 
-                    WHEN l.StartDisplayUtcDate IS NULL AND l.EndDisplayUtcDate < GETUTCDATE() THEN 'Active' 
-                    WHEN l.StartDisplayUtcDate > GETUTCDATE() AND l.EndDisplayUtcDate IS NULL THEN 'Active' 
-                    WHEN l.StartDisplayUtcDate > GETUTCDATE() AND l.EndDisplayUtcDate < GETUTCDATE() THEN 'Active' 
+                    WHEN l.StartDisplayUtcDate IS NULL AND l.EndDisplayUtcDate > GETUTCDATE() THEN 'Active' 
+                    WHEN l.StartDisplayUtcDate < GETUTCDATE() AND l.EndDisplayUtcDate IS NULL THEN 'Active' 
+                    WHEN l.StartDisplayUtcDate < GETUTCDATE() AND l.EndDisplayUtcDate > GETUTCDATE() THEN 'Active' 
                     ELSE 'InActive' END AS [Status],
                     CAST(ISNULL(u.MembershipID,'00000000-0000-0000-0000-000000000000') AS UNIQUEIDENTIFIER) AS CreatedUserId,
                     ISNULL(g.NodeId, (SELECT TOP 1 NodeId FROM dbo.cs_Groups WHERE ParentGroupID = -1)) AS ContainerId,
