@@ -38,7 +38,7 @@ namespace Valbeto.ReportingETL.Tasks
                     (SELECT 1 
                      FROM dbo.FactUserActivity a
                      WHERE dc1.ContentKey = a.PrimaryContentKey
-                        AND dc2.ContentKey = a.SecondaryContentKey
+                        AND ISNULL(dc2.ContentKey, 0) = a.SecondaryContentKey
                         AND ISNULL(du.UserKey, 0) = a.ActivityUserKey
                         AND staging.ActivityDateUtc = a.ActivityDateUtc
                         AND at.ActivityTypeKey = a.ActivityTypeKey)";
