@@ -11,8 +11,6 @@ namespace Valbeto.ReportingETL.Tasks
     /// 
     /// Populates the StagingComments table with all Comments objects.
     /// 
-    /// Transform SQL corresponds with "COM2: Create and populate Staging [Stage] output tables" in the ETL pseudo code.
-    /// 
     /// Impacted by Comments Batch Controls.
     /// 
     /// </summary>

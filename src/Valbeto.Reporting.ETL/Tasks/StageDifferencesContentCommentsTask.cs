@@ -10,8 +10,6 @@ namespace Valbeto.ReportingETL.Tasks
     /// only when there are changes the objects are inserted into the StagingDifferences_ContentComments table,
     /// which is used by other tasks to update DimContent as Type 0, 1, 2 slowly changing dimensions.
     /// 
-    /// Transform SQL corresponds with "COM3: Identify differences for DimContent (changes required to Comments records)" in the ETL pseudo code.
-    /// 
     /// Impacted by Comments Batch Controls.
     /// 
     /// </summary>

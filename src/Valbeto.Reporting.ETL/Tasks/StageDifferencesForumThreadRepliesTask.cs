@@ -11,8 +11,6 @@ namespace Valbeto.ReportingETL.Tasks
     /// only when there are changes the objects are inserted into the StagingDifferences_ForumThreadReplies table,
     /// which is used by other tasks to update FactForumThreadReply as Type 0, 1, 2 slowly changing dimensions.
     /// 
-    /// Transform SQL corresponds with "FTR3: Identify differences for FactForumThreadReply (changes required to ForumThreadReplies records)" in the ETL pseudo code.
-    /// 
     /// Impacted by ForumThreadReplies Batch Controls.
     /// 
     /// </summary>
