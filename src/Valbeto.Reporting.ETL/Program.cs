@@ -39,7 +39,7 @@ namespace Valbeto.ReportingETL
         private static readonly ILogger _log;
         private static readonly string _logPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"Logs\");
         private static readonly int _logFilesMaxToKeep;
-        private static readonly int _logFilesDaysToKey;
+        private static readonly int _logFilesDaysToKeep;
 
         [DllImport("Kernel32")]
         public static extern bool SetConsoleCtrlHandler(HandlerRoutine Handler, bool Add);
@@ -57,7 +57,7 @@ namespace Valbeto.ReportingETL
         static Program()
         {
             _logFilesMaxToKeep = ReportingETLConfiguration.GetLogFilesMaxToKeep();
-            _logFilesDaysToKey = ReportingETLConfiguration.GetLogFilesMaxDaysToKeep();
+            _logFilesDaysToKeep = ReportingETLConfiguration.GetLogFilesMaxDaysToKeep();
 
             var logFilename = Path.Combine(_logPath, $"{DateTime.Now:yyyy-MM-dd_HH-mm-ss}.log");
 
@@ -81,7 +81,7 @@ namespace Valbeto.ReportingETL
 
                 SetConsoleCtrlHandler(handler, true);
 
-                var application = InitaliseApplication();
+                var application = InitialiseApplication();
                 return application.Execute(args);
             }
             catch (Exception ex)
@@ -95,7 +95,7 @@ namespace Valbeto.ReportingETL
             }
         }
 
-        private static CommandLineApplication InitaliseApplication()
+        private static CommandLineApplication InitialiseApplication()
         {
             var application = new CommandLineApplication(true)
             {
@@ -131,7 +131,7 @@ namespace Valbeto.ReportingETL
             return application;
         }
 
-        private static void InitaliseLogLevel()
+        private static void InitialiseLogLevel()
         {
             if (_verboseFlag.HasValue())
             {
@@ -145,7 +145,7 @@ namespace Valbeto.ReportingETL
 
         private static int Version()
         {
-            InitaliseLogLevel();
+            InitialiseLogLevel();
 
             Console.WriteLine(typeof(Program).Assembly.GetName().Version);
             return 0;
@@ -153,9 +153,9 @@ namespace Valbeto.ReportingETL
 
         private static int List()
         {
-            InitaliseLogLevel();
+            InitialiseLogLevel();
 
-            foreach (var t in LoadAvailalbleTasks().OrderBy(x => x.Name))
+            foreach (var t in LoadAvailableTasks().OrderBy(x => x.Name))
             {
                 Console.WriteLine(t.Name);
             }
@@ -164,9 +164,9 @@ namespace Valbeto.ReportingETL
 
         private static async Task<int> Run(List<string> tasks)
         {
-            InitaliseLogLevel();
+            InitialiseLogLevel();
 
-            var runner = new TaskRunner(LoadAvailalbleTasks().Where(x => !tasks.Any() || tasks.Contains(x.Name)));
+            var runner = new TaskRunner(LoadAvailableTasks().Where(x => !tasks.Any() || tasks.Contains(x.Name)));
             try
             {
                 await runner.Run(_cancellationTokenSource.Token, tasks.Any()).ConfigureAwait(false);
@@ -263,7 +263,7 @@ namespace Valbeto.ReportingETL
 
         private static int Test()
         {
-            InitaliseLogLevel();
+            InitialiseLogLevel();
 
             if(!ReportingETLConfiguration.IsSourceConnectionStringValid)
             {
@@ -278,7 +278,7 @@ namespace Valbeto.ReportingETL
             return 0;
         }
 
-        private static IReadOnlyCollection<ReportingTask> LoadAvailalbleTasks()
+        private static IReadOnlyCollection<ReportingTask> LoadAvailableTasks()
         {
             return typeof(Program).Assembly
                                   .DefinedTypes
@@ -315,8 +315,8 @@ namespace Valbeto.ReportingETL
             }
 
             // Clean up files on days
-            var daysToKeep = DateTime.Now.AddDays(_logFilesDaysToKey * -1);
-            var filesOnDays = directoryInfo.GetFiles().Where(f => f.LastWriteTime < daysToKeep);
+            var cutoffDate = DateTime.Now.AddDays(_logFilesDaysToKeep * -1);
+            var filesOnDays = directoryInfo.GetFiles().Where(f => f.LastWriteTime < cutoffDate);
             foreach (var fileToDelete in filesOnDays)
             {
                 fileToDelete.Delete();

@@ -48,7 +48,7 @@ namespace Valbeto.ReportingETL
         /// <summary>
         /// Gets whether the defined source connection string exists in the application configuration file
         /// </summary>
-        public static bool DoesSourceConnectionString
+        public static bool DoesSourceConnectionStringExist
         {
             get { return _connectionStringService.DoesConnectionStringExist(DefaultSourceETLConnectionString); }
         }
@@ -72,7 +72,7 @@ namespace Valbeto.ReportingETL
         /// <summary>
         /// Gets whether the defined target reporting connection string exists in the application configuration file
         /// </summary>
-        public static bool DoesTargetConnectionString
+        public static bool DoesTargetConnectionStringExist
         {
             get { return _connectionStringService.DoesConnectionStringExist(DefaultTargetETLConnectionString); }
         }

@@ -114,20 +114,20 @@ namespace Valbeto.ReportingETL.Tasks
 
         private string UpdateNewPostCountQuery(int daysBack)
         {
-            var lastDaysSuffix = daysBack == 1 ? $"NewPostCountLast{daysBack}Day" : $"NewPostCountLast{daysBack}Days";
-            var previousDaysSuffix = daysBack == 1 ? $"NewPostCountPrevious{daysBack}Day" : $"NewPostCountPrevious{daysBack}Days";
+            var lastColumnName = daysBack == 1 ? $"NewPostCountLast{daysBack}Day" : $"NewPostCountLast{daysBack}Days";
+            var previousColumnName = daysBack == 1 ? $"NewPostCountPrevious{daysBack}Day" : $"NewPostCountPrevious{daysBack}Days";
 
             return UpdateQueryStart +
             $@"
             UPDATE  dbo.{OldSynonym}
-            SET     {lastDaysSuffix} = Results.{lastDaysSuffix},
-                    {previousDaysSuffix} = Results.{previousDaysSuffix}
+            SET     {lastColumnName} = Results.{lastColumnName},
+                    {previousColumnName} = Results.{previousColumnName}
             FROM    (
-                        SELECT  fBlog.ApplicationKey, ISNULL({lastDaysSuffix}.{lastDaysSuffix}, 0) AS {lastDaysSuffix}, 
-                                ISNULL({previousDaysSuffix}.{previousDaysSuffix}, 0) AS {previousDaysSuffix}
+                        SELECT  fBlog.ApplicationKey, ISNULL({lastColumnName}.{lastColumnName}, 0) AS {lastColumnName}, 
+                                ISNULL({previousColumnName}.{previousColumnName}, 0) AS {previousColumnName}
                         FROM    dbo.{OldSynonym} fBlog
                         LEFT OUTER JOIN 
-                                (SELECT fContent.ApplicationKey, COUNT(fContent.ContentKey) AS {lastDaysSuffix}
+                                (SELECT fContent.ApplicationKey, COUNT(fContent.ContentKey) AS {lastColumnName}
                                  FROM dbo.FactContent fContent
                                  INNER JOIN dbo.DimContent dContent ON fContent.ContentKey = dContent.ContentKey
                                  INNER JOIN dbo.DimContentType dContentType ON dContent.ContentTypeKey = dContentType.ContentTypeKey
@@ -135,9 +135,9 @@ namespace Valbeto.ReportingETL.Tasks
                                     AND fContent.CreatedDateKey < @LastEndDateInt
                                     AND dContentType.ContentTypeId = '{ContentTypeId}'
                                     AND dContent.IsApproved = 1
-                                 GROUP BY fContent.ApplicationKey) {lastDaysSuffix} ON fBlog.ApplicationKey = {lastDaysSuffix}.ApplicationKey
+                                 GROUP BY fContent.ApplicationKey) {lastColumnName} ON fBlog.ApplicationKey = {lastColumnName}.ApplicationKey
                         LEFT OUTER JOIN 
-                                (SELECT fContent.ApplicationKey, COUNT(fContent.ContentKey)  AS {previousDaysSuffix}
+                                (SELECT fContent.ApplicationKey, COUNT(fContent.ContentKey)  AS {previousColumnName}
                                  FROM dbo.FactContent fContent
                                  INNER JOIN dbo.DimContent dContent ON fContent.ContentKey = dContent.ContentKey
                                  INNER JOIN dbo.DimContentType dContentType ON dContent.ContentTypeKey = dContentType.ContentTypeKey
@@ -145,27 +145,27 @@ namespace Valbeto.ReportingETL.Tasks
                                     AND fContent.CreatedDateKey < @PreviousEndDateInt
                                     AND dContentType.ContentTypeId = '{ContentTypeId}'
                                     AND dContent.IsApproved = 1
-                                 GROUP BY fContent.ApplicationKey) {previousDaysSuffix} ON fBlog.ApplicationKey = {previousDaysSuffix}.ApplicationKey
+                                 GROUP BY fContent.ApplicationKey) {previousColumnName} ON fBlog.ApplicationKey = {previousColumnName}.ApplicationKey
                    ) AS Results
             WHERE   dbo.{OldSynonym}.ApplicationKey = Results.ApplicationKey";
         }
 
         private string UpdateNewCommentCountQuery(int daysBack)
         {
-            var lastDaysSuffix = daysBack == 1 ? $"NewCommentCountLast{daysBack}Day" : $"NewCommentCountLast{daysBack}Days";
-            var previousDaysSuffix = daysBack == 1 ? $"NewCommentCountPrevious{daysBack}Day" : $"NewCommentCountPrevious{daysBack}Days";
+            var lastColumnName = daysBack == 1 ? $"NewCommentCountLast{daysBack}Day" : $"NewCommentCountLast{daysBack}Days";
+            var previousColumnName = daysBack == 1 ? $"NewCommentCountPrevious{daysBack}Day" : $"NewCommentCountPrevious{daysBack}Days";
 
             return UpdateQueryStart +
             $@"
             UPDATE  dbo.{OldSynonym}
-            SET     {lastDaysSuffix} = Results.{lastDaysSuffix},
-                    {previousDaysSuffix} = Results.{previousDaysSuffix}
+            SET     {lastColumnName} = Results.{lastColumnName},
+                    {previousColumnName} = Results.{previousColumnName}
             FROM    (
-                        SELECT  fBlog.ApplicationKey, ISNULL({lastDaysSuffix}.{lastDaysSuffix}, 0) AS {lastDaysSuffix}, 
-                                ISNULL({previousDaysSuffix}.{previousDaysSuffix}, 0) AS {previousDaysSuffix}
+                        SELECT  fBlog.ApplicationKey, ISNULL({lastColumnName}.{lastColumnName}, 0) AS {lastColumnName}, 
+                                ISNULL({previousColumnName}.{previousColumnName}, 0) AS {previousColumnName}
                         FROM    dbo.{OldSynonym} fBlog
                         LEFT OUTER JOIN 
-                                (SELECT fContent.ApplicationKey, COUNT(fContent.ContentKey) AS {lastDaysSuffix}
+                                (SELECT fContent.ApplicationKey, COUNT(fContent.ContentKey) AS {lastColumnName}
                                  FROM dbo.FactContent fContent
                                  INNER JOIN dbo.DimContent dContent ON fContent.ContentKey = dContent.ContentKey
                                  INNER JOIN dbo.DimContentType dContentType ON dContent.ContentTypeKey = dContentType.ContentTypeKey
@@ -176,9 +176,9 @@ namespace Valbeto.ReportingETL.Tasks
                                     AND dContentType.ContentTypeId = '{CommentContentTypeId}'
                                     AND dContent.IsApproved = 1
                                     AND dApplicationType.ApplicationTypeId = '{ApplicationTypeId}'
-                                 GROUP BY fContent.ApplicationKey) {lastDaysSuffix} ON fBlog.ApplicationKey = {lastDaysSuffix}.ApplicationKey
+                                 GROUP BY fContent.ApplicationKey) {lastColumnName} ON fBlog.ApplicationKey = {lastColumnName}.ApplicationKey
                         LEFT OUTER JOIN 
-                                (SELECT fContent.ApplicationKey, COUNT(fContent.ContentKey)  AS {previousDaysSuffix}
+                                (SELECT fContent.ApplicationKey, COUNT(fContent.ContentKey)  AS {previousColumnName}
                                  FROM dbo.FactContent fContent
                                  INNER JOIN dbo.DimContent dContent ON fContent.ContentKey = dContent.ContentKey
                                  INNER JOIN dbo.DimContentType dContentType ON dContent.ContentTypeKey = dContentType.ContentTypeKey
@@ -189,7 +189,7 @@ namespace Valbeto.ReportingETL.Tasks
                                     AND dContentType.ContentTypeId = '{CommentContentTypeId}'
                                     AND dContent.IsApproved = 1
                                     AND dApplicationType.ApplicationTypeId = '{ApplicationTypeId}'
-                                 GROUP BY fContent.ApplicationKey) {previousDaysSuffix} ON fBlog.ApplicationKey = {previousDaysSuffix}.ApplicationKey
+                                 GROUP BY fContent.ApplicationKey) {previousColumnName} ON fBlog.ApplicationKey = {previousColumnName}.ApplicationKey
                    ) AS Results
             WHERE   dbo.{OldSynonym}.ApplicationKey = Results.ApplicationKey";
         }

@@ -113,16 +113,16 @@ namespace Valbeto.ReportingETL.Tasks
 
         private List<BatchControl> GetBatchControl()
         {
-            var c = Batch.Instance();
+            var batch = Batch.Instance();
             return new List<BatchControl>
             {
                 new BatchControl
                 {
                     ControlName = "CalendarEventRowVersionControl",
-                    ControlValue = "0x" + BitConverter.ToString(c.CalendarEventMaxRowVersionControl == null ||
-                    c.CalendarEventMaxRowVersionControl.Length == 0
-                        ? c.CalendarEventRowVersionControl
-                        : c.CalendarEventMaxRowVersionControl).Replace("-", "")
+                    ControlValue = "0x" + BitConverter.ToString(batch.CalendarEventMaxRowVersionControl == null ||
+                    batch.CalendarEventMaxRowVersionControl.Length == 0
+                        ? batch.CalendarEventRowVersionControl
+                        : batch.CalendarEventMaxRowVersionControl).Replace("-", "")
                 }
             };
         }

@@ -94,14 +94,14 @@ namespace Valbeto.ReportingETL.Tasks
         #region FactContentForums - Methods
         private List<Valbeto.ReportingETL.Data.BatchControl> GetBatchControl()
         {
-            var ctrl = Valbeto.ReportingETL.Data.Batch.Instance();
+            var batch = Valbeto.ReportingETL.Data.Batch.Instance();
             return new List<Valbeto.ReportingETL.Data.BatchControl>
                 {
                     new Valbeto.ReportingETL.Data.BatchControl
                         {
                             ControlName = "ForumRowVersionControl",
-                            ControlValue = "0x" + BitConverter.ToString(ctrl.ForumMaxRowVersionControl == null ||
-                                ctrl.ForumMaxRowVersionControl.Length == 0 ? ctrl.ForumRowVersionControl : ctrl.ForumMaxRowVersionControl).Replace("-", "")
+                            ControlValue = "0x" + BitConverter.ToString(batch.ForumMaxRowVersionControl == null ||
+                                batch.ForumMaxRowVersionControl.Length == 0 ? batch.ForumRowVersionControl : batch.ForumMaxRowVersionControl).Replace("-", "")
                         }
                 };
         }

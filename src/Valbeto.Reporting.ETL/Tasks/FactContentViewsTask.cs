@@ -122,18 +122,18 @@ namespace Valbeto.ReportingETL.Tasks
 
 		private List<BatchControl> GetBatchControl()
         {
-			var c = Batch.Instance();
+			var batch = Batch.Instance();
 			return new List<BatchControl>
 			       {
 				       new BatchControl
 					       {
 						       ControlName = "ContentViewLastUpdatedDateUtcControl",
-						       ControlValue = c.ContentViewMaxLastUpdatedDateUtcControl == DateTime.MinValue ? c.ContentViewLastUpdatedDateUtcControl.ToString("o") : c.ContentViewMaxLastUpdatedDateUtcControl.ToString("o")
+						       ControlValue = batch.ContentViewMaxLastUpdatedDateUtcControl == DateTime.MinValue ? batch.ContentViewLastUpdatedDateUtcControl.ToString("o") : batch.ContentViewMaxLastUpdatedDateUtcControl.ToString("o")
 					       },
 				       new BatchControl
 					       {
 						       ControlName = "ContentViewRowVersionControl",
-						       ControlValue = "0x" + BitConverter.ToString((c.ContentViewMaxRowVersionControl == null || c.ContentViewMaxRowVersionControl.Length == 0) ? c.ContentViewRowVersionControl : c.ContentViewMaxRowVersionControl).Replace("-", String.Empty)
+						       ControlValue = "0x" + BitConverter.ToString((batch.ContentViewMaxRowVersionControl == null || batch.ContentViewMaxRowVersionControl.Length == 0) ? batch.ContentViewRowVersionControl : batch.ContentViewMaxRowVersionControl).Replace("-", String.Empty)
 					       },
 					   new BatchControl
 					       {

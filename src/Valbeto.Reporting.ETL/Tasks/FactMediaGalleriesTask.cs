@@ -126,7 +126,7 @@ namespace Valbeto.ReportingETL.Tasks
 
             var trendDaysValues = Enum.GetValues(typeof(TrendDays));
 
-            var dateTimeOffSetParameter = Batch.Instance().DateTimeOffSet;
+            var dateTimeOffSet = Batch.Instance().DateTimeOffSet;
 
             foreach (int trendDaysValue in trendDaysValues)
             {
@@ -137,7 +137,7 @@ namespace Valbeto.ReportingETL.Tasks
                         new List<SqlParameter>
                         {
                             new SqlParameter("@DaysBack", SqlDbType.Int) { Value = trendDaysValue },
-                            new SqlParameter("@DateTimeOffSet", SqlDbType.Int) { Value = dateTimeOffSetParameter }
+                            new SqlParameter("@DateTimeOffSet", SqlDbType.Int) { Value = dateTimeOffSet }
                         }));
 
                 UpdateQueries.Add(
@@ -147,7 +147,7 @@ namespace Valbeto.ReportingETL.Tasks
                         new List<SqlParameter>
                         {
                             new SqlParameter("@DaysBack", SqlDbType.Int) { Value = trendDaysValue },
-                            new SqlParameter("@DateTimeOffSet", SqlDbType.Int) { Value = dateTimeOffSetParameter }
+                            new SqlParameter("@DateTimeOffSet", SqlDbType.Int) { Value = dateTimeOffSet }
                         }));
 
                 UpdateQueries.Add(
@@ -157,7 +157,7 @@ namespace Valbeto.ReportingETL.Tasks
                         new List<SqlParameter>
                         {
                             new SqlParameter("@DaysBack", SqlDbType.Int) { Value = trendDaysValue },
-                            new SqlParameter("@DateTimeOffSet", SqlDbType.Int) { Value = dateTimeOffSetParameter }
+                            new SqlParameter("@DateTimeOffSet", SqlDbType.Int) { Value = dateTimeOffSet }
                         }));
             }
         }
@@ -209,25 +209,25 @@ namespace Valbeto.ReportingETL.Tasks
 
         private string UpdateNewFileCountQuery(int daysBack)
         {
-            var lastDaysBack = daysBack == 1
+            var lastColumnName = daysBack == 1
                 ? $"NewFileCountLast{daysBack}Day"
                 : $"NewFileCountLast{daysBack}Days";
 
-            var previousDaysBack = daysBack == 1
+            var previousColumnName = daysBack == 1
                 ? $"NewFileCountPrevious{daysBack}Day"
                 : $"NewFileCountPrevious{daysBack}Days";
 
             return UpdateQueryStart +
                    $@"
             UPDATE  dbo.{OldSynonym}
-            SET     {lastDaysBack} = Results.{lastDaysBack},
-                    {previousDaysBack} = Results.{previousDaysBack}
+            SET     {lastColumnName} = Results.{lastColumnName},
+                    {previousColumnName} = Results.{previousColumnName}
             FROM    (
-                        SELECT  fGallery.ApplicationKey, ISNULL({lastDaysBack}.{lastDaysBack}, 0) AS {lastDaysBack}, 
-                                ISNULL({previousDaysBack}.{previousDaysBack}, 0) AS {previousDaysBack}
+                        SELECT  fGallery.ApplicationKey, ISNULL({lastColumnName}.{lastColumnName}, 0) AS {lastColumnName}, 
+                                ISNULL({previousColumnName}.{previousColumnName}, 0) AS {previousColumnName}
                         FROM    dbo.{OldSynonym} fGallery
                         LEFT OUTER JOIN 
-                                (SELECT fContent.ApplicationKey, COUNT(fContent.ContentKey) AS {lastDaysBack}
+                                (SELECT fContent.ApplicationKey, COUNT(fContent.ContentKey) AS {lastColumnName}
                                  FROM dbo.FactContent fContent
                                  INNER JOIN dbo.DimContent dContent ON fContent.ContentKey = dContent.ContentKey
                                  INNER JOIN dbo.DimContentType dContentType ON dContent.ContentTypeKey = dContentType.ContentTypeKey
@@ -235,9 +235,9 @@ namespace Valbeto.ReportingETL.Tasks
                                     AND fContent.CreatedDateKey < @LastEndDateInt
                                     AND dContentType.ContentTypeId = '{ContentTypeId}'
                                     AND dContent.IsApproved = 1
-                                 GROUP BY fContent.ApplicationKey) {lastDaysBack} ON fGallery.ApplicationKey = {lastDaysBack}.ApplicationKey
+                                 GROUP BY fContent.ApplicationKey) {lastColumnName} ON fGallery.ApplicationKey = {lastColumnName}.ApplicationKey
                         LEFT OUTER JOIN 
-                                (SELECT fContent.ApplicationKey, COUNT(fContent.ContentKey)  AS {previousDaysBack}
+                                (SELECT fContent.ApplicationKey, COUNT(fContent.ContentKey)  AS {previousColumnName}
                                  FROM dbo.FactContent fContent
                                  INNER JOIN dbo.DimContent dContent ON fContent.ContentKey = dContent.ContentKey
                                  INNER JOIN dbo.DimContentType dContentType ON dContent.ContentTypeKey = dContentType.ContentTypeKey
@@ -245,32 +245,32 @@ namespace Valbeto.ReportingETL.Tasks
                                     AND fContent.CreatedDateKey < @PreviousEndDateInt
                                     AND dContentType.ContentTypeId = '{ContentTypeId}'
                                     AND dContent.IsApproved = 1
-                                 GROUP BY fContent.ApplicationKey) {previousDaysBack} ON fGallery.ApplicationKey = {previousDaysBack}.ApplicationKey
+                                 GROUP BY fContent.ApplicationKey) {previousColumnName} ON fGallery.ApplicationKey = {previousColumnName}.ApplicationKey
                    ) AS Results
             WHERE   dbo.{OldSynonym}.ApplicationKey = Results.ApplicationKey";
         }
 
         private string UpdateNewCommentCountQuery(int daysBack)
         {
-            var lastDaysBack = daysBack == 1
+            var lastColumnName = daysBack == 1
                 ? $"NewCommentCountLast{daysBack}Day"
                 : $"NewCommentCountLast{daysBack}Days";
 
-            var previousDaysBack = daysBack == 1
+            var previousColumnName = daysBack == 1
                 ? $"NewCommentCountPrevious{daysBack}Day"
                 : $"NewCommentCountPrevious{daysBack}Days";
 
             return UpdateQueryStart +
                    $@"
             UPDATE  dbo.{OldSynonym}
-            SET     {lastDaysBack} = Results.{lastDaysBack},
-                    {previousDaysBack} = Results.{previousDaysBack}
+            SET     {lastColumnName} = Results.{lastColumnName},
+                    {previousColumnName} = Results.{previousColumnName}
             FROM    (
-                        SELECT  fGallery.ApplicationKey, ISNULL({lastDaysBack}.{lastDaysBack}, 0) AS {lastDaysBack}, 
-                                ISNULL({previousDaysBack}.{previousDaysBack}, 0) AS {previousDaysBack}
+                        SELECT  fGallery.ApplicationKey, ISNULL({lastColumnName}.{lastColumnName}, 0) AS {lastColumnName}, 
+                                ISNULL({previousColumnName}.{previousColumnName}, 0) AS {previousColumnName}
                         FROM    dbo.{OldSynonym} fGallery
                         LEFT OUTER JOIN 
-                                (SELECT fContent.ApplicationKey, COUNT(fContent.ContentKey) AS {lastDaysBack}
+                                (SELECT fContent.ApplicationKey, COUNT(fContent.ContentKey) AS {lastColumnName}
                                  FROM dbo.FactContent fContent
                                  INNER JOIN dbo.DimContent dContent ON fContent.ContentKey = dContent.ContentKey
                                  INNER JOIN dbo.DimContentType dContentType ON dContent.ContentTypeKey = dContentType.ContentTypeKey
@@ -281,9 +281,9 @@ namespace Valbeto.ReportingETL.Tasks
                                     AND dContentType.ContentTypeId = '{CommentContentTypeId}'
                                     AND dContent.IsApproved = 1
                                     AND dApplicationType.ApplicationTypeId = '{ApplicationTypeId}'
-                                 GROUP BY fContent.ApplicationKey) {lastDaysBack} ON fGallery.ApplicationKey = {lastDaysBack}.ApplicationKey
+                                 GROUP BY fContent.ApplicationKey) {lastColumnName} ON fGallery.ApplicationKey = {lastColumnName}.ApplicationKey
                         LEFT OUTER JOIN 
-                                (SELECT fContent.ApplicationKey, COUNT(fContent.ContentKey)  AS {previousDaysBack}
+                                (SELECT fContent.ApplicationKey, COUNT(fContent.ContentKey)  AS {previousColumnName}
                                  FROM dbo.FactContent fContent
                                  INNER JOIN dbo.DimContent dContent ON fContent.ContentKey = dContent.ContentKey
                                  INNER JOIN dbo.DimContentType dContentType ON dContent.ContentTypeKey = dContentType.ContentTypeKey
@@ -294,32 +294,32 @@ namespace Valbeto.ReportingETL.Tasks
                                     AND dContentType.ContentTypeId = '{CommentContentTypeId}'
                                     AND dContent.IsApproved = 1
                                     AND dApplicationType.ApplicationTypeId = '{ApplicationTypeId}'
-                                 GROUP BY fContent.ApplicationKey) {previousDaysBack} ON fGallery.ApplicationKey = {previousDaysBack}.ApplicationKey
+                                 GROUP BY fContent.ApplicationKey) {previousColumnName} ON fGallery.ApplicationKey = {previousColumnName}.ApplicationKey
                    ) AS Results
             WHERE   dbo.{OldSynonym}.ApplicationKey = Results.ApplicationKey";
         }
 
         private string UpdateDownloadCountQuery(int daysBack)
         {
-            var lastDaysBack = daysBack == 1
+            var lastColumnName = daysBack == 1
                 ? $"DownloadCountLast{daysBack}Day"
                 : $"DownloadCountLast{daysBack}Days";
 
-            var previousDaysBack = daysBack == 1
+            var previousColumnName = daysBack == 1
                 ? $"DownloadCountPrevious{daysBack}Day"
                 : $"DownloadCountPrevious{daysBack}Days";
 
             return UpdateQueryStart +
                    $@"
             UPDATE  dbo.{OldSynonym}
-            SET     {lastDaysBack} = Results.{lastDaysBack},
-                    {previousDaysBack} = Results.{previousDaysBack}
+            SET     {lastColumnName} = Results.{lastColumnName},
+                    {previousColumnName} = Results.{previousColumnName}
             FROM    (
-                        SELECT  fGallery.ApplicationKey, ISNULL({lastDaysBack}.{lastDaysBack}, 0) AS {lastDaysBack}, 
-                                ISNULL({previousDaysBack}.{previousDaysBack}, 0) AS {previousDaysBack}
+                        SELECT  fGallery.ApplicationKey, ISNULL({lastColumnName}.{lastColumnName}, 0) AS {lastColumnName}, 
+                                ISNULL({previousColumnName}.{previousColumnName}, 0) AS {previousColumnName}
                         FROM    dbo.{OldSynonym} fGallery
                         LEFT OUTER JOIN 
-                                (SELECT fContent.ApplicationKey, COUNT(fUserActivity.ActivityKey) AS {lastDaysBack}
+                                (SELECT fContent.ApplicationKey, COUNT(fUserActivity.ActivityKey) AS {lastColumnName}
                                  FROM dbo.FactUserActivity fUserActivity
                                  INNER JOIN dbo.FactContent fContent ON fUserActivity.PrimaryContentKey = fContent.ContentKey
                                  INNER JOIN dbo.DimContent dContent ON fContent.ContentKey = dContent.ContentKey
@@ -332,9 +332,9 @@ namespace Valbeto.ReportingETL.Tasks
                                     AND dContent.IsApproved = 1
                                     AND dApplicationType.ApplicationTypeId = '{ApplicationTypeId}'
                                     AND dActivityType.ActivityType = 'File download'
-                                 GROUP BY fContent.ApplicationKey) {lastDaysBack} ON fGallery.ApplicationKey = {lastDaysBack}.ApplicationKey
+                                 GROUP BY fContent.ApplicationKey) {lastColumnName} ON fGallery.ApplicationKey = {lastColumnName}.ApplicationKey
                         LEFT OUTER JOIN 
-                                (SELECT fContent.ApplicationKey, COUNT(fContent.ContentKey)  AS {previousDaysBack}
+                                (SELECT fContent.ApplicationKey, COUNT(fContent.ContentKey)  AS {previousColumnName}
                                  FROM dbo.FactUserActivity fUserActivity
                                  INNER JOIN dbo.FactContent fContent ON fUserActivity.PrimaryContentKey = fContent.ContentKey
                                  INNER JOIN dbo.DimContent dContent ON fContent.ContentKey = dContent.ContentKey
@@ -347,7 +347,7 @@ namespace Valbeto.ReportingETL.Tasks
                                     AND dContent.IsApproved = 1
                                     AND dApplicationType.ApplicationTypeId = '{ApplicationTypeId}'
                                     AND dActivityType.ActivityType = 'File download'
-                                 GROUP BY fContent.ApplicationKey) {previousDaysBack} ON fGallery.ApplicationKey = {previousDaysBack}.ApplicationKey
+                                 GROUP BY fContent.ApplicationKey) {previousColumnName} ON fGallery.ApplicationKey = {previousColumnName}.ApplicationKey
                    ) AS Results
             WHERE   dbo.{OldSynonym}.ApplicationKey = Results.ApplicationKey";
         }

@@ -123,13 +123,13 @@ namespace Valbeto.ReportingETL.Tasks
 
 		private List<BatchControl> GetBatchControl()
         {
-			var c = Batch.Instance();
+			var batch = Batch.Instance();
 			return new List<BatchControl>
 			           {
 				           new BatchControl
 					           {
 						           ControlName = "RoleRowVersionControl",
-						           ControlValue = "0x" + BitConverter.ToString((c.RoleMaxRowVersionControl == null || c.RoleMaxRowVersionControl.Length == 0) ? c.RoleRowVersionControl : c.RoleMaxRowVersionControl).Replace("-", String.Empty)
+						           ControlValue = "0x" + BitConverter.ToString((batch.RoleMaxRowVersionControl == null || batch.RoleMaxRowVersionControl.Length == 0) ? batch.RoleRowVersionControl : batch.RoleMaxRowVersionControl).Replace("-", String.Empty)
 					           }
 			           };
 		}

@@ -28,10 +28,10 @@ namespace Valbeto.ReportingETL.Tasks
             {
                 const int maxLength = 128;
 
-                var keyColumns = $"UCIX_{StagingNewTable}_{string.Join("_", StagingNewKeyColumns)}";
-                return keyColumns.Length <= maxLength
-                    ? keyColumns
-                    : keyColumns.Substring(0, Math.Min(maxLength, keyColumns.Length));
+                var constraintName = $"UCIX_{StagingNewTable}_{string.Join("_", StagingNewKeyColumns)}";
+                return constraintName.Length <= maxLength
+                    ? constraintName
+                    : constraintName.Substring(0, Math.Min(maxLength, constraintName.Length));
             }
         }
 

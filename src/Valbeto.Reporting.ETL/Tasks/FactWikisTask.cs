@@ -89,20 +89,20 @@ namespace Valbeto.ReportingETL.Tasks
 
         private string UpdateNewPageCountQuery(int daysBack)
         {
-            var lastSynonym = daysBack == 1 ? $"NewPageCountLast{daysBack}Day" : $"NewPageCountLast{daysBack}Days";
-            var previousSynonym = daysBack == 1 ? $"NewPageCountPrevious{daysBack}Day" : $"NewPageCountPrevious{daysBack}Days";
+            var lastColumnName = daysBack == 1 ? $"NewPageCountLast{daysBack}Day" : $"NewPageCountLast{daysBack}Days";
+            var previousColumnName = daysBack == 1 ? $"NewPageCountPrevious{daysBack}Day" : $"NewPageCountPrevious{daysBack}Days";
 
             return UpdateQueryStart +
                    $@"
             UPDATE  dbo.{OldSynonym}
-            SET     {lastSynonym} = Results.{lastSynonym},
-                    {previousSynonym} = Results.{previousSynonym}
+            SET     {lastColumnName} = Results.{lastColumnName},
+                    {previousColumnName} = Results.{previousColumnName}
             FROM    (
-                        SELECT  fWiki.ApplicationKey, ISNULL({lastSynonym}.{lastSynonym}, 0) AS {lastSynonym}, 
-                                ISNULL({previousSynonym}.{previousSynonym}, 0) AS {previousSynonym}
+                        SELECT  fWiki.ApplicationKey, ISNULL({lastColumnName}.{lastColumnName}, 0) AS {lastColumnName}, 
+                                ISNULL({previousColumnName}.{previousColumnName}, 0) AS {previousColumnName}
                         FROM    dbo.{OldSynonym} fWiki
                         LEFT OUTER JOIN 
-                                (SELECT fContent.ApplicationKey, COUNT(fContent.ContentKey) AS {lastSynonym}
+                                (SELECT fContent.ApplicationKey, COUNT(fContent.ContentKey) AS {lastColumnName}
                                  FROM dbo.FactContent fContent
                                  INNER JOIN dbo.DimContent dContent ON fContent.ContentKey = dContent.ContentKey
                                  INNER JOIN dbo.DimContentType dContentType ON dContent.ContentTypeKey = dContentType.ContentTypeKey
@@ -110,9 +110,9 @@ namespace Valbeto.ReportingETL.Tasks
                                     AND fContent.CreatedDateKey < @LastEndDateInt
                                     AND dContentType.ContentTypeId = '{ContentTypeId}'
                                     AND dContent.IsApproved = 1
-                                 GROUP BY fContent.ApplicationKey) {lastSynonym} ON fWiki.ApplicationKey = {lastSynonym}.ApplicationKey
+                                 GROUP BY fContent.ApplicationKey) {lastColumnName} ON fWiki.ApplicationKey = {lastColumnName}.ApplicationKey
                         LEFT OUTER JOIN 
-                                (SELECT fContent.ApplicationKey, COUNT(fContent.ContentKey)  AS {previousSynonym}
+                                (SELECT fContent.ApplicationKey, COUNT(fContent.ContentKey)  AS {previousColumnName}
                                  FROM dbo.FactContent fContent
                                  INNER JOIN dbo.DimContent dContent ON fContent.ContentKey = dContent.ContentKey
                                  INNER JOIN dbo.DimContentType dContentType ON dContent.ContentTypeKey = dContentType.ContentTypeKey
@@ -120,27 +120,27 @@ namespace Valbeto.ReportingETL.Tasks
                                     AND fContent.CreatedDateKey < @PreviousEndDateInt
                                     AND dContentType.ContentTypeId = '{ContentTypeId}'
                                     AND dContent.IsApproved = 1
-                                 GROUP BY fContent.ApplicationKey) {previousSynonym} ON fWiki.ApplicationKey = {previousSynonym}.ApplicationKey
+                                 GROUP BY fContent.ApplicationKey) {previousColumnName} ON fWiki.ApplicationKey = {previousColumnName}.ApplicationKey
                    ) AS Results
             WHERE   dbo.{OldSynonym}.ApplicationKey = Results.ApplicationKey";
         }
 
         private string UpdateNewCommentCountQuery(int daysBack)
         {
-            var lastSynonym = daysBack == 1 ? $"NewCommentCountLast{daysBack}Day" : $"NewCommentCountLast{daysBack}Days";
-            var previousSynonym = daysBack == 1 ? $"NewCommentCountPrevious{daysBack}Day" : $"NewCommentCountPrevious{daysBack}Days";
+            var lastColumnName = daysBack == 1 ? $"NewCommentCountLast{daysBack}Day" : $"NewCommentCountLast{daysBack}Days";
+            var previousColumnName = daysBack == 1 ? $"NewCommentCountPrevious{daysBack}Day" : $"NewCommentCountPrevious{daysBack}Days";
 
             return UpdateQueryStart +
                    $@"
             UPDATE  dbo.{OldSynonym}
-            SET     {lastSynonym} = Results.{lastSynonym},
-                    {previousSynonym} = Results.{previousSynonym}
+            SET     {lastColumnName} = Results.{lastColumnName},
+                    {previousColumnName} = Results.{previousColumnName}
             FROM    (
-                        SELECT  fWiki.ApplicationKey, ISNULL({lastSynonym}.{lastSynonym}, 0) AS {lastSynonym}, 
-                                ISNULL({previousSynonym}.{previousSynonym}, 0) AS {previousSynonym}
+                        SELECT  fWiki.ApplicationKey, ISNULL({lastColumnName}.{lastColumnName}, 0) AS {lastColumnName}, 
+                                ISNULL({previousColumnName}.{previousColumnName}, 0) AS {previousColumnName}
                         FROM    dbo.{OldSynonym} fWiki
                         LEFT OUTER JOIN 
-                                (SELECT fContent.ApplicationKey, COUNT(fContent.ContentKey) AS {lastSynonym}
+                                (SELECT fContent.ApplicationKey, COUNT(fContent.ContentKey) AS {lastColumnName}
                                  FROM dbo.FactContent fContent
                                  INNER JOIN dbo.DimContent dContent ON fContent.ContentKey = dContent.ContentKey
                                  INNER JOIN dbo.DimContentType dContentType ON dContent.ContentTypeKey = dContentType.ContentTypeKey
@@ -151,9 +151,9 @@ namespace Valbeto.ReportingETL.Tasks
                                     AND dContentType.ContentTypeId = '{CommentContentTypeId}'
                                     AND dContent.IsApproved = 1
                                     AND dApplicationType.ApplicationTypeId = '{ApplicationTypeId}'
-                                 GROUP BY fContent.ApplicationKey) {lastSynonym} ON fWiki.ApplicationKey = {lastSynonym}.ApplicationKey
+                                 GROUP BY fContent.ApplicationKey) {lastColumnName} ON fWiki.ApplicationKey = {lastColumnName}.ApplicationKey
                         LEFT OUTER JOIN 
-                                (SELECT fContent.ApplicationKey, COUNT(fContent.ContentKey)  AS {previousSynonym}
+                                (SELECT fContent.ApplicationKey, COUNT(fContent.ContentKey)  AS {previousColumnName}
                                  FROM dbo.FactContent fContent
                                  INNER JOIN dbo.DimContent dContent ON fContent.ContentKey = dContent.ContentKey
                                  INNER JOIN dbo.DimContentType dContentType ON dContent.ContentTypeKey = dContentType.ContentTypeKey
@@ -164,7 +164,7 @@ namespace Valbeto.ReportingETL.Tasks
                                     AND dContentType.ContentTypeId = '{CommentContentTypeId}'
                                     AND dContent.IsApproved = 1
                                     AND dApplicationType.ApplicationTypeId = '{ApplicationTypeId}'
-                                 GROUP BY fContent.ApplicationKey) {previousSynonym} ON fWiki.ApplicationKey = {previousSynonym}.ApplicationKey
+                                 GROUP BY fContent.ApplicationKey) {previousColumnName} ON fWiki.ApplicationKey = {previousColumnName}.ApplicationKey
                    ) AS Results
             WHERE   dbo.{OldSynonym}.ApplicationKey = Results.ApplicationKey";
         }

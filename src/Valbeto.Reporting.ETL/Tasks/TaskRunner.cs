@@ -185,21 +185,21 @@ namespace Valbeto.ReportingETL.Tasks
             {
                 _log.Information("Starting {Task} task", task.Name);
 
-                var suceeded = false;
+                var succeeded = false;
                 var start = DateTime.Now;
 
                 try
                 {
                     if (task != null)
                         await task.Execute(cancellationToken).ConfigureAwait(false);
-                    suceeded = true;
+                    succeeded = true;
                 }
                 catch (Exception ex)
                 {
                     lock (_status) OnTaskFailed(start, task, ex);
                 }
 
-                if (suceeded) lock (_status) OnTaskComplete(start, task);
+                if (succeeded) lock (_status) OnTaskComplete(start, task);
             }
         }
 
