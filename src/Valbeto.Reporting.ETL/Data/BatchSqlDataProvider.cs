@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Data.SqlClient;
-using System.Text;
 using System.Threading.Tasks;
 
 namespace Valbeto.ReportingETL.Data
@@ -198,13 +197,11 @@ namespace Valbeto.ReportingETL.Data
         /// <returns>Task</returns>
         private async Task GetMaxControlValuesFromSource()
         {
-            var query = new StringBuilder();
-
-            query.Append("SELECT 'MaxRowVersionControl' AS ControlName, CONVERT(NVARCHAR(50), MIN_ACTIVE_ROWVERSION(), 1) AS ControlValue " + "\r\n" +
+            const string query = "SELECT 'MaxRowVersionControl' AS ControlName, CONVERT(NVARCHAR(50), MIN_ACTIVE_ROWVERSION(), 1) AS ControlValue " + "\r\n" +
                         "        UNION ALL" + "\r\n" + //Union ALL is much faster than Union in this case. 
-                        "        SELECT 'MaxLastUpdatedDateUtcControl' AS ControlName, CONVERT(NVARCHAR(256), GETUTCDATE(), 121) AS ControlValue"); //Get GETUTCDATE in DB vs. caller. 
+                        "        SELECT 'MaxLastUpdatedDateUtcControl' AS ControlName, CONVERT(NVARCHAR(256), GETUTCDATE(), 121) AS ControlValue"; //Get GETUTCDATE in DB vs. caller. 
 
-            using (var cmd = SqlCommandFactory.CreateAutoDisposingTextCommand(query.ToString(), SourceConnectionString))
+            using (var cmd = SqlCommandFactory.CreateAutoDisposingTextCommand(query, SourceConnectionString))
             {
                 await cmd.Connection.OpenAsync();
                 using (var dr = await cmd.ExecuteReaderAsync())
@@ -223,13 +220,11 @@ namespace Valbeto.ReportingETL.Data
         /// <returns>Task</returns>
         private async Task GetControlValuesFromTarget()
         {
-            var query = new StringBuilder();
-
-            query.Append("\r\n" + 
+            const string query = "\r\n" + 
                          "        SELECT ControlName, ControlValue" + "\r\n" +
-                         "        FROM dbo.ReportingControl");
+                         "        FROM dbo.ReportingControl";
 
-            using (var cmd = SqlCommandFactory.CreateAutoDisposingTextCommand(query.ToString(), TargetConnectionString))
+            using (var cmd = SqlCommandFactory.CreateAutoDisposingTextCommand(query, TargetConnectionString))
             {
                 await cmd.Connection.OpenAsync();
                 using (var dr = await cmd.ExecuteReaderAsync())

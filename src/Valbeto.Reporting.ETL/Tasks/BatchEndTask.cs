@@ -11,12 +11,9 @@ namespace Valbeto.ReportingETL.Tasks
 	{
 		public override IReadOnlyCollection<string> DependsOn => Assembly.GetExecutingAssembly().GetTypes().Where(t => t.BaseType == typeof(FactSummaryTask)).Select(t => t.Name).ToArray();
 
-		private static Batch _batch;
-
 		public override Task Execute(CancellationToken cancellationToken)
 		{
-			_batch = Batch.Instance();
-			return _batch.CloseBatch();
+			return Batch.Instance().CloseBatch();
 		}
 	}
 }

@@ -6,12 +6,9 @@ namespace Valbeto.ReportingETL.Tasks
 {
 	public class BatchStartTask : ReportingTask
 	{
-		private static Batch _batch;
-
 		public override Task Execute(CancellationToken cancellationToken)
 		{
-			_batch = Batch.Instance();
-			return _batch.CreateBatch();
+			return Batch.Instance().CreateBatch();
 		}
 	}
 }

@@ -86,7 +86,7 @@ namespace Valbeto.ReportingETL.Tasks
         private List<BatchControl> GetBatchControl()
         {
             var batch = Batch.Instance();
-            var l = new List<BatchControl>
+            return new List<BatchControl>
             {
                 new BatchControl
                 {
@@ -94,8 +94,6 @@ namespace Valbeto.ReportingETL.Tasks
                     ControlValue = "0x" + BitConverter.ToString(batch.ArticleCommentMaxRowVersionControl == null || batch.ArticleCommentMaxRowVersionControl.Length == 0 ? batch.ArticleCommentRowVersionControl : batch.ArticleCommentMaxRowVersionControl).Replace("-",""),
                 }
             };
-
-            return l;
         }
     }
 }

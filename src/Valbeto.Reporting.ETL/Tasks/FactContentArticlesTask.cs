@@ -86,7 +86,7 @@ namespace Valbeto.ReportingETL.Tasks
         private List<BatchControl> GetBatchControl()
         {
             var batch = Batch.Instance();
-            var l = new List<BatchControl>
+            return new List<BatchControl>
             {
                 new BatchControl
                 {
@@ -94,8 +94,6 @@ namespace Valbeto.ReportingETL.Tasks
                     ControlValue = "0x" + BitConverter.ToString(batch.ArticleMaxRowVersionControl == null || batch.ArticleMaxRowVersionControl.Length == 0 ? batch.ArticleRowVersionControl : batch.ArticleMaxRowVersionControl).Replace("-", ""),
                 }
             };
-
-            return l;
         }
     }
 }

@@ -88,7 +88,7 @@ namespace Valbeto.ReportingETL.Tasks
         private List<BatchControl> GetBatchControl()
         {
             var batch = Batch.Instance();
-            var controls = new List<BatchControl>
+            return new List<BatchControl>
             {
                 new BatchControl()
                 {
@@ -96,8 +96,6 @@ namespace Valbeto.ReportingETL.Tasks
                     ControlValue = "0x" + BitConverter.ToString(batch.IdeaMaxRowVersionControl != null && batch.IdeaMaxRowVersionControl.Length > 0 ? batch.IdeaMaxRowVersionControl : batch.IdeaRowVersionControl).Replace("-","")
                 }
             };
-
-            return controls;
         }
     }
 }

@@ -115,7 +115,7 @@ namespace Valbeto.ReportingETL.Tasks
         private List<BatchControl> GetBatchControl()
         {
             var batch = Batch.Instance();
-            var batchControls = new List<BatchControl>
+            return new List<BatchControl>
             {
                 new BatchControl
                 {
@@ -124,8 +124,6 @@ namespace Valbeto.ReportingETL.Tasks
                         batch.IdeationRowVersionControl : batch.IdeationMaxRowVersionControl).Replace("-", "")
                 }
             };
-
-            return batchControls;
         }
     }
 }

@@ -81,12 +81,10 @@ namespace Valbeto.ReportingETL.Tasks
 		{
 			Batch batch = Batch.Instance();
 
-			var batchControlLit = new List<BatchControl>
+			return new List<BatchControl>
 			{
 				new BatchControl { ControlName = "MediaGalleryRowVersionControl", ControlValue = "0x" + BitConverter.ToString((batch.MediaGalleryMaxRowVersionControl == null || batch.MediaGalleryMaxRowVersionControl.Length == 0) ? batch.MediaGalleryRowVersionControl : batch.MediaGalleryMaxRowVersionControl).Replace("-", "") }
 			};
-
-			return batchControlLit;
 		}
 	}
 }

@@ -28,105 +28,105 @@ namespace Valbeto.ReportingETL.Tasks
 
             foreach (int item in trendDays)
             {
-                UpdateQueries.Add(new Query($"{Name}-UpdateNewMemberCount{item}DaysQuery", UpdateNewMemberCountQuery((int)item) , new List<SqlParameter>
+                UpdateQueries.Add(new Query($"{Name}-UpdateNewMemberCount{item}DaysQuery", UpdateNewMemberCountQuery(item) , new List<SqlParameter>
                 {
-                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = (int)item},
+                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = item},
                     new SqlParameter("@DateTimeOffSet", System.Data.SqlDbType.Int) { Value = dateTimeOffSet }
                 }));
 
-                UpdateQueries.Add(new Query($"{Name}-UpdateActiveUserCount{item}DaysQuery", UpdateActiveUserCountQuery((int)item, "Active"), new List<SqlParameter>
+                UpdateQueries.Add(new Query($"{Name}-UpdateActiveUserCount{item}DaysQuery", UpdateActiveUserCountQuery(item, "Active"), new List<SqlParameter>
                 {
-                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = (int)item},
+                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = item},
                     new SqlParameter("@DateTimeOffSet", System.Data.SqlDbType.Int) { Value = dateTimeOffSet }
                 }));
 
-                UpdateQueries.Add(new Query($"{Name}-UpdateActiveUserCount{item}DaysQuery", UpdateActiveUserCountQuery((int)item, "Engagement"), new List<SqlParameter>
+                UpdateQueries.Add(new Query($"{Name}-UpdateActiveUserCount{item}DaysQuery", UpdateActiveUserCountQuery(item, "Engagement"), new List<SqlParameter>
                 {
-                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = (int)item},
+                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = item},
                     new SqlParameter("@DateTimeOffSet", System.Data.SqlDbType.Int) { Value = dateTimeOffSet }
                 }));
 
-                UpdateQueries.Add(new Query($"{Name}-UpdateActiveUserCount{item}DaysQuery", UpdateActiveUserCountQuery((int)item, "Contribution"), new List<SqlParameter>
+                UpdateQueries.Add(new Query($"{Name}-UpdateActiveUserCount{item}DaysQuery", UpdateActiveUserCountQuery(item, "Contribution"), new List<SqlParameter>
                 {
-                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = (int)item},
+                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = item},
                     new SqlParameter("@DateTimeOffSet", System.Data.SqlDbType.Int) { Value = dateTimeOffSet }
                 }));
 
-                UpdateQueries.Add(new Query($"{Name}-UpdateActiveUserCount{item}DaysQuery", UpdateActiveUserCountQuery((int)item, "Origination"), new List<SqlParameter>
+                UpdateQueries.Add(new Query($"{Name}-UpdateActiveUserCount{item}DaysQuery", UpdateActiveUserCountQuery(item, "Origination"), new List<SqlParameter>
                 {
-                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = (int)item},
+                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = item},
                     new SqlParameter("@DateTimeOffSet", System.Data.SqlDbType.Int) { Value = dateTimeOffSet }
                 }));
 
-                UpdateQueries.Add(new Query($"{Name}-UpdateViewerCount{item}DaysQuery", UpdateViewerCountQuery((int)item), new List<SqlParameter>
+                UpdateQueries.Add(new Query($"{Name}-UpdateViewerCount{item}DaysQuery", UpdateViewerCountQuery(item), new List<SqlParameter>
                 {
-                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = (int)item},
+                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = item},
                     new SqlParameter("@DateTimeOffSet", System.Data.SqlDbType.Int) { Value = dateTimeOffSet }
                 }));
 
-                UpdateQueries.Add(new Query($"{Name}-UpdateNewContentCount{item}DaysQuery", UpdateNewContentCountQuery((int)item), new List<SqlParameter>
+                UpdateQueries.Add(new Query($"{Name}-UpdateNewContentCount{item}DaysQuery", UpdateNewContentCountQuery(item), new List<SqlParameter>
                 {
-                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = (int)item},
+                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = item},
                     new SqlParameter("@DateTimeOffSet", System.Data.SqlDbType.Int) { Value = dateTimeOffSet }
                 }));
 
-                UpdateQueries.Add(new Query($"{Name}-UpdateActiveContentCount{item}DaysQuery", UpdateActiveContentCountQuery((int)item, "Active"), new List<SqlParameter>
+                UpdateQueries.Add(new Query($"{Name}-UpdateActiveContentCount{item}DaysQuery", UpdateActiveContentCountQuery(item, "Active"), new List<SqlParameter>
                 {
-                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = (int)item},
+                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = item},
                     new SqlParameter("@DateTimeOffSet", System.Data.SqlDbType.Int) { Value = dateTimeOffSet }
                 }));
 
-                UpdateQueries.Add(new Query($"{Name}-UpdateActiveContentCount{item}DaysQuery", UpdateActiveContentCountQuery((int)item, "Engagement"), new List<SqlParameter>
+                UpdateQueries.Add(new Query($"{Name}-UpdateActiveContentCount{item}DaysQuery", UpdateActiveContentCountQuery(item, "Engagement"), new List<SqlParameter>
                 {
-                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = (int)item},
+                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = item},
                     new SqlParameter("@DateTimeOffSet", System.Data.SqlDbType.Int) { Value = dateTimeOffSet }
                 }));
 
-                UpdateQueries.Add(new Query($"{Name}-UpdateActiveContentCount{item}DaysQuery", UpdateActiveContentCountQuery((int)item, "Contribution"), new List<SqlParameter>
+                UpdateQueries.Add(new Query($"{Name}-UpdateActiveContentCount{item}DaysQuery", UpdateActiveContentCountQuery(item, "Contribution"), new List<SqlParameter>
                 {
-                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = (int)item},
+                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = item},
                     new SqlParameter("@DateTimeOffSet", System.Data.SqlDbType.Int) { Value = dateTimeOffSet }
                 }));
 
-                UpdateQueries.Add(new Query($"{Name}-UpdateActiveContentCount{item}DaysQuery", UpdateActiveContentCountQuery((int)item, "Origination"), new List<SqlParameter>
+                UpdateQueries.Add(new Query($"{Name}-UpdateActiveContentCount{item}DaysQuery", UpdateActiveContentCountQuery(item, "Origination"), new List<SqlParameter>
                 {
-                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = (int)item},
+                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = item},
                     new SqlParameter("@DateTimeOffSet", System.Data.SqlDbType.Int) { Value = dateTimeOffSet }
                 }));
 
-                UpdateQueries.Add(new Query($"{Name}-UpdateViewedContentCount{item}DaysQuery", UpdateViewedContentCountQuery((int)item), new List<SqlParameter>
+                UpdateQueries.Add(new Query($"{Name}-UpdateViewedContentCount{item}DaysQuery", UpdateViewedContentCountQuery(item), new List<SqlParameter>
                 {
-                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = (int)item},
+                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = item},
                     new SqlParameter("@DateTimeOffSet", System.Data.SqlDbType.Int) { Value = dateTimeOffSet }
                 }));
 
-                UpdateQueries.Add(new Query($"{Name}-UpdateActivityCount{item}DaysQuery", UpdateActivityCountQuery((int)item, "Active"), new List<SqlParameter>
+                UpdateQueries.Add(new Query($"{Name}-UpdateActivityCount{item}DaysQuery", UpdateActivityCountQuery(item, "Active"), new List<SqlParameter>
                 {
-                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = (int)item},
+                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = item},
                     new SqlParameter("@DateTimeOffSet", System.Data.SqlDbType.Int) { Value = dateTimeOffSet }
                 }));
 
-                UpdateQueries.Add(new Query($"{Name}-UpdateActivityCount{item}DaysQuery", UpdateActivityCountQuery((int)item, "Engagement"), new List<SqlParameter>
+                UpdateQueries.Add(new Query($"{Name}-UpdateActivityCount{item}DaysQuery", UpdateActivityCountQuery(item, "Engagement"), new List<SqlParameter>
                 {
-                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = (int)item},
+                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = item},
                     new SqlParameter("@DateTimeOffSet", System.Data.SqlDbType.Int) { Value = dateTimeOffSet }
                 }));
 
-                UpdateQueries.Add(new Query($"{Name}-UpdateActivityCount{item}DaysQuery", UpdateActivityCountQuery((int)item, "Contribution"), new List<SqlParameter>
+                UpdateQueries.Add(new Query($"{Name}-UpdateActivityCount{item}DaysQuery", UpdateActivityCountQuery(item, "Contribution"), new List<SqlParameter>
                 {
-                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = (int)item},
+                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = item},
                     new SqlParameter("@DateTimeOffSet", System.Data.SqlDbType.Int) { Value = dateTimeOffSet }
                 }));
 
-                UpdateQueries.Add(new Query($"{Name}-UpdateActivityCount{item}DaysQuery", UpdateActivityCountQuery((int)item, "Origination"), new List<SqlParameter>
+                UpdateQueries.Add(new Query($"{Name}-UpdateActivityCount{item}DaysQuery", UpdateActivityCountQuery(item, "Origination"), new List<SqlParameter>
                 {
-                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = (int)item},
+                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = item},
                     new SqlParameter("@DateTimeOffSet", System.Data.SqlDbType.Int) { Value = dateTimeOffSet }
                 }));
 
-                UpdateQueries.Add(new Query($"{Name}-UpdateViewCount{item}DaysQuery", UpdateViewCountQuery((int)item), new List<SqlParameter>
+                UpdateQueries.Add(new Query($"{Name}-UpdateViewCount{item}DaysQuery", UpdateViewCountQuery(item), new List<SqlParameter>
                 {
-                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = (int)item},
+                    new SqlParameter("@DaysBack", System.Data.SqlDbType.Int){Value = item},
                     new SqlParameter("@DateTimeOffSet", System.Data.SqlDbType.Int) { Value = dateTimeOffSet }
                 }));
             }

@@ -32,17 +32,17 @@ namespace Valbeto.ReportingETL.Tasks
 		    foreach (int day in days)
 		    {
 		        UpdateQueries.Add(new Query($"{Name}-UpdateNewKnowledgeManagementDocumentCount{day}DaysQuery",
-		            UpdateNewKnowledgeManagementDocumentCountQuery((int) day),
+		            UpdateNewKnowledgeManagementDocumentCountQuery(day),
                     new List<SqlParameter>
                     {
-                        new SqlParameter("@DaysBack", System.Data.SqlDbType.Int) {Value = (int) day},
+                        new SqlParameter("@DaysBack", System.Data.SqlDbType.Int) {Value = day},
                         new SqlParameter("@DateTimeOffSet", System.Data.SqlDbType.Int) {Value = dateTimeOffSet}
                     }));
 		        UpdateQueries.Add(new Query($"{Name}-UpdateNewCommentCount{day}DaysQuery",
-		            UpdateNewCommentCountQuery((int) day),
+		            UpdateNewCommentCountQuery(day),
 		            new List<SqlParameter>
 		            {
-		                new SqlParameter("@DaysBack", System.Data.SqlDbType.Int) { Value = (int)day },
+		                new SqlParameter("@DaysBack", System.Data.SqlDbType.Int) { Value = day },
                         new SqlParameter("@DateTimeOffSet", System.Data.SqlDbType.Int) { Value = dateTimeOffSet }
 		            }));
             }

@@ -55,7 +55,7 @@ namespace Valbeto.ReportingETL.Tasks
 
             for (int i = 0, length = rowVersionId.Length; i < length; i++)
             {
-                if (rowVersionId[i] > (byte) 0)
+                if (rowVersionId[i] > 0)
                 {
                     return false;
                 }

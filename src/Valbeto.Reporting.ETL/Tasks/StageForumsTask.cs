@@ -56,14 +56,13 @@ namespace Valbeto.ReportingETL.Tasks
         {
             get
             {
-                var results = new List<SqlParameter>
+                return new List<SqlParameter>
                 {
                     new SqlParameter("@StartRowVersionId", System.Data.SqlDbType.Binary, 8)
                     { Value = Valbeto.ReportingETL.Data.Batch.Instance().ForumRowVersionControl },
                     new SqlParameter("@EndRowVersionId", System.Data.SqlDbType.Binary, 8)
                     { Value = Valbeto.ReportingETL.Data.Batch.Instance().MaxRowVersionControl }
                 };
-                return results;
             }
         }
     }

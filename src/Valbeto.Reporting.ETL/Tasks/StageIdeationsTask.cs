@@ -79,12 +79,11 @@ namespace Valbeto.ReportingETL.Tasks
             get
             {
                 var batch = Batch.Instance();
-                var parameters = new List<SqlParameter>
+                return new List<SqlParameter>
                 {
                     new SqlParameter("@StartRowVersionId", SqlDbType.Binary, 8) { Value = batch.IdeationRowVersionControl },
                     new SqlParameter("@EndRowVersionId", SqlDbType.Binary, 8) { Value = batch.MaxRowVersionControl }
                 };
-                return parameters;
             }
         }
     }

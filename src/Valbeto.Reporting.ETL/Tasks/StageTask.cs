@@ -191,8 +191,6 @@ namespace Valbeto.ReportingETL.Tasks
             var fieldInfos = batch.GetType().GetFields();
             foreach (var controlValue in controlValues)
             {
-                var rowVersion = new byte[] { };
-
                 if (string.IsNullOrEmpty(controlValue.ControlValue))
                 {
                     return;
@@ -200,7 +198,7 @@ namespace Valbeto.ReportingETL.Tasks
 
                 if (controlValue.ControlValue.StartsWith("0x"))
                 {
-                    rowVersion = batch.GetRowVersionControl(controlValue.ControlValue);
+                    var rowVersion = batch.GetRowVersionControl(controlValue.ControlValue);
                     var fieldInfo = fieldInfos.FirstOrDefault(f => f.Name == controlValue.ControlName);
                     fieldInfo?.SetValue(batch, rowVersion);
                 }
