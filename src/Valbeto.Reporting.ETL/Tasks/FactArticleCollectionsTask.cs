@@ -182,8 +182,8 @@ namespace Valbeto.ReportingETL.Tasks
 
         private string UpdateNewArticleCountQuery(int daysBack)
         {
-            string lastColumnToUpdate = daysBack == 1 ? string.Format("NewArticleCountLast{0}Day", daysBack) : string.Format("NewArticleCountLast{0}Days", daysBack);
-            string previousColumnToUpdate = daysBack == 1 ? string.Format("NewArticleCountPrevious{0}Day", daysBack) : string.Format("NewArticleCountPrevious{0}Days", daysBack);
+            string lastColumnToUpdate = daysBack == (int)TrendDays.OneDay ? string.Format("NewArticleCountLast{0}Day", daysBack) : string.Format("NewArticleCountLast{0}Days", daysBack);
+            string previousColumnToUpdate = daysBack == (int)TrendDays.OneDay ? string.Format("NewArticleCountPrevious{0}Day", daysBack) : string.Format("NewArticleCountPrevious{0}Days", daysBack);
 
             return UpdateQueryStart + string.Format(@"
             UPDATE  dbo.{0}
@@ -223,8 +223,8 @@ namespace Valbeto.ReportingETL.Tasks
 
         private string UpdateEditArticleCountQuery(int daysBack)
         {
-            string lastColumnToUpdate = daysBack == 1 ? string.Format("EditArticleCountLast{0}Day", daysBack) : string.Format("EditArticleCountLast{0}Days", daysBack);
-            string previousColumnToUpdate = daysBack == 1 ? string.Format("EditArticleCountPrevious{0}Day", daysBack) : string.Format("EditArticleCountPrevious{0}Days", daysBack);
+            string lastColumnToUpdate = daysBack == (int)TrendDays.OneDay ? string.Format("EditArticleCountLast{0}Day", daysBack) : string.Format("EditArticleCountLast{0}Days", daysBack);
+            string previousColumnToUpdate = daysBack == (int)TrendDays.OneDay ? string.Format("EditArticleCountPrevious{0}Day", daysBack) : string.Format("EditArticleCountPrevious{0}Days", daysBack);
 
             return UpdateQueryStart + string.Format(@"
             UPDATE  dbo.{0}
@@ -270,8 +270,8 @@ namespace Valbeto.ReportingETL.Tasks
 
         private string UpdateNewCommentCountQuery(int daysBack)
         {
-            string lastColumnToUpdate = daysBack == 1 ? string.Format("NewCommentCountLast{0}Day", daysBack) : string.Format("NewCommentCountLast{0}Days", daysBack);
-            string previousColumnToUpdate = daysBack == 1 ? string.Format("NewCommentCountPrevious{0}Day", daysBack) : string.Format("NewCommentCountPrevious{0}Days", daysBack);
+            string lastColumnToUpdate = daysBack == (int)TrendDays.OneDay ? string.Format("NewCommentCountLast{0}Day", daysBack) : string.Format("NewCommentCountLast{0}Days", daysBack);
+            string previousColumnToUpdate = daysBack == (int)TrendDays.OneDay ? string.Format("NewCommentCountPrevious{0}Day", daysBack) : string.Format("NewCommentCountPrevious{0}Days", daysBack);
 
             return UpdateQueryStart + string.Format(@"
             UPDATE  dbo.{0}

@@ -114,8 +114,8 @@ namespace Valbeto.ReportingETL.Tasks
 
         private string UpdateNewPostCountQuery(int daysBack)
         {
-            var lastColumnName = daysBack == 1 ? $"NewPostCountLast{daysBack}Day" : $"NewPostCountLast{daysBack}Days";
-            var previousColumnName = daysBack == 1 ? $"NewPostCountPrevious{daysBack}Day" : $"NewPostCountPrevious{daysBack}Days";
+            var lastColumnName = daysBack == (int)TrendDays.OneDay ? $"NewPostCountLast{daysBack}Day" : $"NewPostCountLast{daysBack}Days";
+            var previousColumnName = daysBack == (int)TrendDays.OneDay ? $"NewPostCountPrevious{daysBack}Day" : $"NewPostCountPrevious{daysBack}Days";
 
             return UpdateQueryStart +
             $@"
@@ -152,8 +152,8 @@ namespace Valbeto.ReportingETL.Tasks
 
         private string UpdateNewCommentCountQuery(int daysBack)
         {
-            var lastColumnName = daysBack == 1 ? $"NewCommentCountLast{daysBack}Day" : $"NewCommentCountLast{daysBack}Days";
-            var previousColumnName = daysBack == 1 ? $"NewCommentCountPrevious{daysBack}Day" : $"NewCommentCountPrevious{daysBack}Days";
+            var lastColumnName = daysBack == (int)TrendDays.OneDay ? $"NewCommentCountLast{daysBack}Day" : $"NewCommentCountLast{daysBack}Days";
+            var previousColumnName = daysBack == (int)TrendDays.OneDay ? $"NewCommentCountPrevious{daysBack}Day" : $"NewCommentCountPrevious{daysBack}Days";
 
             return UpdateQueryStart +
             $@"

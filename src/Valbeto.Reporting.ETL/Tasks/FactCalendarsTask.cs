@@ -108,8 +108,8 @@ namespace Valbeto.ReportingETL.Tasks
                     @PreviousStartDateInt = CAST(CONVERT(VARCHAR(8),@PreviousStartDate,112) AS INT),
                     @PreviousEndDateInt = CAST(CONVERT(VARCHAR(8),@PreviousEndDate,112) AS INT)";
 
-            var lastCountColumnName = daysBack == 1 ? $"NewEventCountLast{daysBack}Day" : $"NewEventCountLast{daysBack}Days";
-            var previousCountColumnName = daysBack == 1 ? $"NewEventCountPrevious{daysBack}Day" : $"NewEventCountPrevious{daysBack}Days";
+            var lastCountColumnName = daysBack == (int)TrendDays.OneDay ? $"NewEventCountLast{daysBack}Day" : $"NewEventCountLast{daysBack}Days";
+            var previousCountColumnName = daysBack == (int)TrendDays.OneDay ? $"NewEventCountPrevious{daysBack}Day" : $"NewEventCountPrevious{daysBack}Days";
             return updateQueryStart + string.Format(@"
             UPDATE  dbo.{0}
             SET     {1} = Results.{2},
@@ -183,8 +183,8 @@ namespace Valbeto.ReportingETL.Tasks
                     @PreviousStartDateInt = CAST(CONVERT(VARCHAR(8),@PreviousStartDate,112) AS INT),
                     @PreviousEndDateInt = CAST(CONVERT(VARCHAR(8),@PreviousEndDate,112) AS INT)";
 
-            var lastCountColumnName = daysBack == 1 ? $"NewCommentCountLast{daysBack}Day" : $"NewCommentCountLast{daysBack}Days";
-            var previousCountColumnName = daysBack == 1 ? $"NewCommentCountPrevious{daysBack}Day" : $"NewCommentCountPrevious{daysBack}Days";
+            var lastCountColumnName = daysBack == (int)TrendDays.OneDay ? $"NewCommentCountLast{daysBack}Day" : $"NewCommentCountLast{daysBack}Days";
+            var previousCountColumnName = daysBack == (int)TrendDays.OneDay ? $"NewCommentCountPrevious{daysBack}Day" : $"NewCommentCountPrevious{daysBack}Days";
             return updateQueryStart + string.Format(@"
             UPDATE  dbo.{0}
             SET     {1} = Results.{2},

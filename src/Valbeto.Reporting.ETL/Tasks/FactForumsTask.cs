@@ -92,7 +92,7 @@ namespace Valbeto.ReportingETL.Tasks
                     new SqlParameter("@DaysBack", SqlDbType.Int){ Value = trendDay},
                     new SqlParameter("@DateTimeOffSet", SqlDbType.Int){ Value = dateTimeOffSet }
                 }));
-                if (trendDay >= 30)
+                if (trendDay >= (int)TrendDays.ThirtyDays)
                 {
                     UpdateQueries.Add(new Query(string.Format("{0}-UpdateResponseRate{1}DaysQuery", Name, trendDay), UpdateResponseRateQuery(trendDay, (int)TrendDays.OneDay, "response"), new List<SqlParameter>
                     {
@@ -494,17 +494,17 @@ namespace Valbeto.ReportingETL.Tasks
                 switch (responseTimeDayLimit)
                 {
                     // 1 day limit
-                    case 1:
+                    case (int)TrendDays.OneDay:
                         responseTimeLimit = 86400;
                         responseTypeAlias = "1Day";
                         break;
                     // 3 day limit
-                    case 3:
+                    case (int)TrendDays.ThreeDays:
                         responseTimeLimit = 259200;
                         responseTypeAlias = "3Day";
                         break;
                     // 7 day limit
-                    case 7:
+                    case (int)TrendDays.SevenDays:
                         responseTimeLimit = 604800;
                         responseTypeAlias = "7Day";
                         break;

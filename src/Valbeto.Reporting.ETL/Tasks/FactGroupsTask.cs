@@ -661,11 +661,11 @@ namespace Valbeto.ReportingETL.Tasks
 
         private string UpdateNewMemberCountQuery(int daysBack)
         {
-            var lastDaysName = daysBack == 1
+            var lastDaysName = daysBack == (int)TrendDays.OneDay
                 ? $"NewMemberCountLast{daysBack}Day"
                 : $"NewMemberCountLast{daysBack}Days";
 
-            var previousDaysName = daysBack == 1
+            var previousDaysName = daysBack == (int)TrendDays.OneDay
                 ? $"NewMemberCountPrevious{daysBack}Day"
                 : $"NewMemberCountPrevious{daysBack}Days";
 
@@ -739,11 +739,11 @@ namespace Valbeto.ReportingETL.Tasks
                     break;
             }
 
-            var lastDaysName = daysBack == 1
+            var lastDaysName = daysBack == (int)TrendDays.OneDay
                 ? $"{daysName}CountLast{daysBack}Day"
                 : $"{daysName}CountLast{daysBack}Days";
 
-            var previousDaysName = daysBack == 1
+            var previousDaysName = daysBack == (int)TrendDays.OneDay
                 ? $"{daysName}CountPrevious{daysBack}Day"
                 : $"{daysName}CountPrevious{daysBack}Days";
 
@@ -804,11 +804,11 @@ namespace Valbeto.ReportingETL.Tasks
 
         private string UpdateViewerCountQuery(int daysBack)
         {
-            var lastDaysName = daysBack == 1
+            var lastDaysName = daysBack == (int)TrendDays.OneDay
                 ? $"ViewerCountLast{daysBack}Day"
                 : $"ViewerCountLast{daysBack}Days";
 
-            var previousDaysName = daysBack == 1
+            var previousDaysName = daysBack == (int)TrendDays.OneDay
                 ? $"ViewerCountPrevious{daysBack}Day"
                 : $"ViewerCountPrevious{daysBack}Days";
 
@@ -865,11 +865,11 @@ namespace Valbeto.ReportingETL.Tasks
 
         private string UpdateNewContentCountQuery(int daysBack)
         {
-            var lastDaysName = daysBack == 1
+            var lastDaysName = daysBack == (int)TrendDays.OneDay
                 ? $"NewContentCountLast{daysBack}Day"
                 : $"NewContentCountLast{daysBack}Days";
 
-            var previousDaysName = daysBack == 1
+            var previousDaysName = daysBack == (int)TrendDays.OneDay
                 ? $"NewContentCountPrevious{daysBack}Day"
                 : $"NewContentCountPrevious{daysBack}Days";
 
@@ -947,11 +947,11 @@ namespace Valbeto.ReportingETL.Tasks
                     break;
             }
 
-            var lastDaysName = daysBack == 1
+            var lastDaysName = daysBack == (int)TrendDays.OneDay
                 ? $"{daysName}ContentCountLast{daysBack}Day"
                 : $"{daysName}ContentCountLast{daysBack}Days";
 
-            var previousDaysName = daysBack == 1
+            var previousDaysName = daysBack == (int)TrendDays.OneDay
                 ? $"{daysName}ContentCountPrevious{daysBack}Day"
                 : $"{daysName}ContentCountPrevious{daysBack}Days";
 
@@ -1012,11 +1012,11 @@ namespace Valbeto.ReportingETL.Tasks
 
         private string UpdateViewedContentCountQuery(int daysBack)
         {
-            var lastDaysName = daysBack == 1
+            var lastDaysName = daysBack == (int)TrendDays.OneDay
                 ? $"ViewedContentCountLast{daysBack}Day"
                 : $"ViewedContentCountLast{daysBack}Days";
 
-            var previousDaysName = daysBack == 1
+            var previousDaysName = daysBack == (int)TrendDays.OneDay
                 ? $"ViewedContentCountPrevious{daysBack}Day"
                 : $"ViewedContentCountPrevious{daysBack}Days";
 
@@ -1096,11 +1096,11 @@ namespace Valbeto.ReportingETL.Tasks
                     break;
             }
 
-            var lastDaysName = daysBack == 1
+            var lastDaysName = daysBack == (int)TrendDays.OneDay
                 ? $"{daysName}ActivityCountLast{daysBack}Day"
                 : $"{daysName}ActivityCountLast{daysBack}Days";
 
-            var previousDaysName = daysBack == 1
+            var previousDaysName = daysBack == (int)TrendDays.OneDay
                 ? $"{daysName}ActivityCountPrevious{daysBack}Day"
                 : $"{daysName}ActivityCountPrevious{daysBack}Days";
 
@@ -1161,11 +1161,11 @@ namespace Valbeto.ReportingETL.Tasks
 
         private string UpdateViewCountQuery(int daysBack)
         {
-            var lastDaysName = daysBack == 1
+            var lastDaysName = daysBack == (int)TrendDays.OneDay
                 ? $"ViewCountLast{daysBack}Day"
                 : $"ViewCountLast{daysBack}Days";
 
-            var previousDaysName = daysBack == 1
+            var previousDaysName = daysBack == (int)TrendDays.OneDay
                 ? $"ViewCountPrevious{daysBack}Day"
                 : $"ViewCountPrevious{daysBack}Days";
 

@@ -149,8 +149,8 @@ namespace Valbeto.ReportingETL.Tasks
 
         private string UpdateNewIdeaCountQuery(int daysBack)
         {
-            var lastColumnName = daysBack == 1 ? $"NewIdeaCountLast{daysBack}Day" : $"NewIdeaCountLast{daysBack}Days";
-            var previousColumnName = daysBack == 1 ? $"NewIdeaCountPrevious{daysBack}Day" : $"NewIdeaCountPrevious{daysBack}Days";
+            var lastColumnName = daysBack == (int)TrendDays.OneDay ? $"NewIdeaCountLast{daysBack}Day" : $"NewIdeaCountLast{daysBack}Days";
+            var previousColumnName = daysBack == (int)TrendDays.OneDay ? $"NewIdeaCountPrevious{daysBack}Day" : $"NewIdeaCountPrevious{daysBack}Days";
 
             return UpdateQueryStart + $@"
             UPDATE  dbo.{OldSynonym}
@@ -186,8 +186,8 @@ namespace Valbeto.ReportingETL.Tasks
 
         private string UpdateNewCommentCountQuery(int daysBack)
         {
-            var lastColumnName = daysBack == 1 ? $"NewCommentCountLast{daysBack}Day" : $"NewCommentCountLast{daysBack}Days";
-            var previousColumnName = daysBack == 1 ? $"NewCommentCountPrevious{daysBack}Day" : $"NewCommentCountPrevious{daysBack}Days";
+            var lastColumnName = daysBack == (int)TrendDays.OneDay ? $"NewCommentCountLast{daysBack}Day" : $"NewCommentCountLast{daysBack}Days";
+            var previousColumnName = daysBack == (int)TrendDays.OneDay ? $"NewCommentCountPrevious{daysBack}Day" : $"NewCommentCountPrevious{daysBack}Days";
 
             return UpdateQueryStart + $@"
             UPDATE  dbo.{OldSynonym}

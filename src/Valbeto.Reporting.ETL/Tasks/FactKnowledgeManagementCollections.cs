@@ -99,11 +99,11 @@ namespace Valbeto.ReportingETL.Tasks
         
         private string UpdateNewKnowledgeManagementDocumentCountQuery(int daysBack)
         {
-            var currentColumn = daysBack == 1 ?
+            var currentColumn = daysBack == (int)TrendDays.OneDay ?
                 $"NewDocumentCountLast{daysBack}Day" :
                 $"NewDocumentCountLast{daysBack}Days";
 
-            var previousColumn = daysBack == 1 ?
+            var previousColumn = daysBack == (int)TrendDays.OneDay ?
                 $"NewDocumentCountPrevious{daysBack}Day" :
                 $"NewDocumentCountPrevious{daysBack}Days";
 
@@ -141,11 +141,11 @@ namespace Valbeto.ReportingETL.Tasks
 
         private string UpdateNewCommentCountQuery(int daysBack)
         {
-            var currentColumn = daysBack == 1 ?
+            var currentColumn = daysBack == (int)TrendDays.OneDay ?
                 $"NewCommentCountLast{daysBack}Day" :
                 $"NewCommentCountLast{daysBack}Days";
 
-            var previousColumn = daysBack == 1 ?
+            var previousColumn = daysBack == (int)TrendDays.OneDay ?
                 $"NewCommentCountPrevious{daysBack}Day" :
                 $"NewCommentCountPrevious{daysBack}Days";
 

@@ -209,11 +209,11 @@ namespace Valbeto.ReportingETL.Tasks
 
         private string UpdateNewFileCountQuery(int daysBack)
         {
-            var lastColumnName = daysBack == 1
+            var lastColumnName = daysBack == (int)TrendDays.OneDay
                 ? $"NewFileCountLast{daysBack}Day"
                 : $"NewFileCountLast{daysBack}Days";
 
-            var previousColumnName = daysBack == 1
+            var previousColumnName = daysBack == (int)TrendDays.OneDay
                 ? $"NewFileCountPrevious{daysBack}Day"
                 : $"NewFileCountPrevious{daysBack}Days";
 
@@ -252,11 +252,11 @@ namespace Valbeto.ReportingETL.Tasks
 
         private string UpdateNewCommentCountQuery(int daysBack)
         {
-            var lastColumnName = daysBack == 1
+            var lastColumnName = daysBack == (int)TrendDays.OneDay
                 ? $"NewCommentCountLast{daysBack}Day"
                 : $"NewCommentCountLast{daysBack}Days";
 
-            var previousColumnName = daysBack == 1
+            var previousColumnName = daysBack == (int)TrendDays.OneDay
                 ? $"NewCommentCountPrevious{daysBack}Day"
                 : $"NewCommentCountPrevious{daysBack}Days";
 
@@ -301,11 +301,11 @@ namespace Valbeto.ReportingETL.Tasks
 
         private string UpdateDownloadCountQuery(int daysBack)
         {
-            var lastColumnName = daysBack == 1
+            var lastColumnName = daysBack == (int)TrendDays.OneDay
                 ? $"DownloadCountLast{daysBack}Day"
                 : $"DownloadCountLast{daysBack}Days";
 
-            var previousColumnName = daysBack == 1
+            var previousColumnName = daysBack == (int)TrendDays.OneDay
                 ? $"DownloadCountPrevious{daysBack}Day"
                 : $"DownloadCountPrevious{daysBack}Days";
 

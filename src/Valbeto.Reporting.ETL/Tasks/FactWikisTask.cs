@@ -89,8 +89,8 @@ namespace Valbeto.ReportingETL.Tasks
 
         private string UpdateNewPageCountQuery(int daysBack)
         {
-            var lastColumnName = daysBack == 1 ? $"NewPageCountLast{daysBack}Day" : $"NewPageCountLast{daysBack}Days";
-            var previousColumnName = daysBack == 1 ? $"NewPageCountPrevious{daysBack}Day" : $"NewPageCountPrevious{daysBack}Days";
+            var lastColumnName = daysBack == (int)TrendDays.OneDay ? $"NewPageCountLast{daysBack}Day" : $"NewPageCountLast{daysBack}Days";
+            var previousColumnName = daysBack == (int)TrendDays.OneDay ? $"NewPageCountPrevious{daysBack}Day" : $"NewPageCountPrevious{daysBack}Days";
 
             return UpdateQueryStart +
                    $@"
@@ -127,8 +127,8 @@ namespace Valbeto.ReportingETL.Tasks
 
         private string UpdateNewCommentCountQuery(int daysBack)
         {
-            var lastColumnName = daysBack == 1 ? $"NewCommentCountLast{daysBack}Day" : $"NewCommentCountLast{daysBack}Days";
-            var previousColumnName = daysBack == 1 ? $"NewCommentCountPrevious{daysBack}Day" : $"NewCommentCountPrevious{daysBack}Days";
+            var lastColumnName = daysBack == (int)TrendDays.OneDay ? $"NewCommentCountLast{daysBack}Day" : $"NewCommentCountLast{daysBack}Days";
+            var previousColumnName = daysBack == (int)TrendDays.OneDay ? $"NewCommentCountPrevious{daysBack}Day" : $"NewCommentCountPrevious{daysBack}Days";
 
             return UpdateQueryStart +
                    $@"

@@ -29,7 +29,7 @@ namespace Valbeto.ReportingETL.Tasks
         {
             //Reset is true if RowVersionId is null or are all zeros e.g. 0x00000000000000000000000000000000
             //and LastUpdatedDateUtc is the minimum date.
-            if (Reset(RowVersionControl) && LastUpdatedDateUtcControl == new DateTime(1900, 1, 1))
+            if (Reset(RowVersionControl) && LastUpdatedDateUtcControl == Batch.DefaultControlDate)
             {
                 await ExecutePhase("TruncateTable", TruncateTable, cancellationToken);
             }
