@@ -273,7 +273,6 @@ namespace Valbeto.ReportingETL.Data
             LeaderboardRowVersionControl = GetRowVersionControl("LeaderboardRowVersionControl", batchControls);
 
             WikiRowVersionControl = GetRowVersionControl("WikiRowVersionControl", batchControls);
-            LeaderboardRowVersionControl = GetRowVersionControl("LeaderboardRowVersionControl", batchControls);
             BlogRowVersionControl = GetRowVersionControl("BlogRowVersionControl", batchControls);
             MediaGalleryRowVersionControl = GetRowVersionControl("MediaGalleryRowVersionControl", batchControls);
             ForumRowVersionControl = GetRowVersionControl("ForumRowVersionControl", batchControls);
