@@ -51,12 +51,6 @@ namespace Valbeto.ReportingETL.Tasks
         private string DeleteQuerySql => @"
             IF EXISTS (SELECT 1 FROM dbo." + DeleteTable + @")
             BEGIN
-                DELETE c
-				FROM dbo.FactContent c
-                WHERE EXISTS (SELECT 1
-							  FROM dbo." + DeleteTable + @"
-							  WHERE c.ApplicationKey = ApplicationKey);
-
 				DELETE cv
 				FROM dbo.FactContentView cv
                 WHERE EXISTS (SELECT 1
@@ -110,6 +104,12 @@ namespace Valbeto.ReportingETL.Tasks
 								AND EXISTS (SELECT 1
 											FROM dbo." + DeleteTable + @"
 											WHERE c.ApplicationKey = ApplicationKey));
+
+                DELETE c
+				FROM dbo.FactContent c
+                WHERE EXISTS (SELECT 1
+							  FROM dbo." + DeleteTable + @"
+							  WHERE c.ApplicationKey = ApplicationKey);
 
 				DELETE f
 				FROM dbo.FactSearch f
