@@ -84,6 +84,15 @@ namespace Valbeto.ReportingETL.Tasks
                                             FROM dbo.{DeleteTable} 
                                             WHERE c.ApplicationKey = ApplicationKey));
 
+                DELETE h
+                FROM dbo.FactHelpfulness h
+                WHERE EXISTS (SELECT 1 
+                              FROM dbo.FactContent c 
+                              WHERE h.ContentKey = c.ContentKey 
+                                AND EXISTS (SELECT 1 
+                                            FROM dbo.{DeleteTable} 
+                                            WHERE c.ApplicationKey = ApplicationKey));
+
                 DELETE c
                 FROM dbo.FactContent c
                 WHERE EXISTS (SELECT 1 
@@ -128,15 +137,6 @@ namespace Valbeto.ReportingETL.Tasks
                 WHERE EXISTS (SELECT 1 
                                 FROM dbo.{DeleteTable} 
                                 WHERE f.ApplicationKey = ApplicationKey);
-
-                DELETE h
-                FROM dbo.FactHelpfulness h
-                WHERE EXISTS (SELECT 1 
-                              FROM dbo.FactContent c 
-                              WHERE h.ContentKey = c.ContentKey 
-                                AND EXISTS (SELECT 1 
-                                            FROM dbo.{DeleteTable} 
-                                            WHERE c.ApplicationKey = ApplicationKey));
 
 				DELETE f
 				FROM dbo.FactSearch f
