@@ -124,5 +124,22 @@ namespace Valbeto.ReportingETL.Tests
             Assert.Contains("SQL: ALTER TABLE dbo.FactSummaryB ADD CONSTRAINT PK_FactSummaryB", journal);
             Assert.Contains("@CurrentTable = 'FactSummaryA'", journal.Substring(journal.LastIndexOf("@CurrentSynonym")));
         }
+
+        [Fact]
+        public async Task ResetFactSummaryTaskTruncatesItsTablesOnlyWhileItsOwnControlIsUnset()
+        {
+            var firstBatch = StandIn.DemoRules.Replace("[\"LastUpdatedDateUtcControl\", \"2026-12-09 06:00:00.000\"]", "[\"LastUpdatedDateUtcControl\", \"1900-01-01 00:00:00.000\"]");
+            StandIn.Use(firstBatch.Replace("[\"ForumThreadRowVersionControl\", \"0x0000000000000400\"]", "[\"ForumThreadRowVersionControl\", \"0x0000000000000000\"]"));
+            await Batch.Instance().CreateBatch();
+            await new ResetFactForumThreadsTask().Execute(CancellationToken.None);
+
+            Assert.Contains("TRUNCATE TABLE dbo.FactForumThreadA;", StandIn.Journal);
+
+            StandIn.Use(firstBatch.Replace("[\"BlogPostRowVersionControl\", \"0x0000000000000400\"]", "[\"BlogPostRowVersionControl\", \"0x0000000000000000\"]"));
+            await Batch.Instance().CreateBatch();
+            await new ResetFactForumThreadsTask().Execute(CancellationToken.None);
+
+            Assert.DoesNotContain("FactForumThreadA", StandIn.Journal);
+        }
     }
 }

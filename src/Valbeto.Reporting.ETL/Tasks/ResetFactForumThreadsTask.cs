@@ -35,7 +35,7 @@ namespace Valbeto.ReportingETL.Tasks
 
         protected override string TableB => "FactForumThreadB";
 
-        protected override byte[] RowVersionControl => Batch.Instance().BlogPostRowVersionControl;
+        protected override byte[] RowVersionControl => Batch.Instance().ForumThreadRowVersionControl;
 
         protected override DateTime LastUpdatedDateUtcControl => Batch.Instance().LastUpdatedDateUtcControl;
 
