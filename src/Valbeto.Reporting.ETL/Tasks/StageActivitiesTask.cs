@@ -474,7 +474,7 @@ FROM
                     CAST(g.DateCreatedUtc AS DATETIME2(0)) AS ActivityDateUtc,
                     g.RowVersionId
             FROM    dbo.cs_Groups g
-            INNER JOIN dbo.cs_Users u ON g.LastUpdatedUserId = u.UserID
+            INNER JOIN dbo.cs_Users u ON g.CreatedUserId = u.UserID
             WHERE   g.RowVersionId >= @StartRowVersionId
                 AND g.RowVersionId <= @EndRowVersionId
 
